@@ -142,7 +142,7 @@ namespace QualeTec.Logic
                 {
                     if (settings.DownloadOnly)
                     {
-                        // Download-only uses PreferredPlatform as it is, which can be Indifferent,
+                        // Download-only uses PreferredPlatform as it is, which can be Unknown,
                         // while installing resolves the real platform.
                         foreach (var instc in version.GetInstallCommandsForTypeAndPlatform(settings.PreferredPlatform, installType))
                         {
@@ -165,7 +165,7 @@ namespace QualeTec.Logic
                         {
                             string downloadedInstall = DownloadInstallFile(settings, version, progress, family, instc, settings.CreatedTemporaryFolder);
                             progress("Installing ", -1, version);
-                            InstallResult install = Installer.InstallSilent(settings, downloadedInstall, version, Installer.IsUpgrade.ThisIsAStandardInstall, RunAs.RunAsAdmin, instc.Custom);
+                            InstallResult install = Installer.InstallSilent(settings, downloadedInstall, version, Installer.IsUpgrade.ThisIsAStandardInstall, RunAs.Administrator, instc.Custom);
                             totalInstall.Combine(install);
                             // The installer file is deleted only after a successful install; a
                             // throw leaves it in the temp folder, where the hash check can reuse

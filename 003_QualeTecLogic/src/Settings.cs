@@ -43,7 +43,7 @@ namespace QualeTec.Logic
             CustomInstallDirectory = new PathBuilder(Environment.SpecialFolder.ProgramFiles)
                 .Directories("PribeDex").Directory;
 
-            PreferredPlatform = SystemInformation.Platform.Indifferent;
+            PreferredPlatform = SystemInformation.Platform.Unknown;
 
             DownloadOnly = false;
 
@@ -124,8 +124,8 @@ namespace QualeTec.Logic
 
         public SystemInformation.Platform Platform
         {
-            // Indifferent means the platform is detected from the running system at each read.
-            get { return PreferredPlatform != SystemInformation.Platform.Indifferent ? PreferredPlatform : SystemInformation.GetPlatform(); }
+            // Unknown means the platform is detected from the running system at each read.
+            get { return PreferredPlatform != SystemInformation.Platform.Unknown ? PreferredPlatform : SystemInformation.GetPlatform(); }
         }
 
         public SystemInformation.Platform PreferredPlatform

@@ -261,11 +261,11 @@ namespace QualeTec.Logic
 				{
 					yield return s;
 				}
-				else if (s.Platform == Platform.Win32 && p == SystemInformation.Platform.Win32)
+				else if (s.Platform == Platform.Win32 && p == SystemInformation.Platform.X86)
 				{
 					yield return s;
 				}
-				else if (s.Platform == Platform.Win64 && p == SystemInformation.Platform.Win64)
+				else if (s.Platform == Platform.Win64 && p == SystemInformation.Platform.X64)
 				{
 					yield return s;
 				}

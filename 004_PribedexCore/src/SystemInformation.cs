@@ -19,7 +19,11 @@ namespace Pribedex.Core
             /// <summary>
             /// Settings uses Unknown to mean no preferred platform, so it must remain a member.
             /// </summary>
-            Unknown
+            Unknown,
+            /// <summary>
+            /// No platform filter: every install entry applies.
+            /// </summary>
+            None
         }
 
         /// <summary>

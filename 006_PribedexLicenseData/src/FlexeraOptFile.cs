@@ -5,24 +5,6 @@ using Newtonsoft.Json;
 
 namespace Pribedex.License.Data
 {
-    public enum FlexeraOptFileStatus
-    {
-        /// <summary>
-        /// Custom settings written from pribedex service, we can update this from pribedex
-        /// </summary>
-        CustomSettingsFromPribedex,
-
-        /// <summary>
-        /// There is no settings file
-        /// </summary>
-        NoSettings,
-
-        /// <summary>
-        /// The settings file is not written from pribedex, we can't read it and can't change it. A client must have edited this
-        /// </summary>
-        ManuallyWrittenFile
-    }
-
     public class FlexeraOptFile
     {
         public FlexeraOptFile()

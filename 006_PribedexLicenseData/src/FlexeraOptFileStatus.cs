@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace Pribedex.License.Data
 {
     /// <summary>
@@ -7,8 +5,19 @@ namespace Pribedex.License.Data
     /// </summary>
     public enum FlexeraOptFileStatus
     {
+        /// <summary>
+        /// Custom settings written from pribedex service, we can update this from pribedex
+        /// </summary>
         CustomSettingsFromPribedex,
+
+        /// <summary>
+        /// There is no settings file
+        /// </summary>
         NoSettings,
-        ManuallyWrittenFile,
+
+        /// <summary>
+        /// The settings file is not written from pribedex, we can't read it and can't change it. A client must have edited this
+        /// </summary>
+        ManuallyWrittenFile
     }
 }

@@ -8,7 +8,7 @@ namespace Pribedex.License.Data.UsageTracker
         /// <summary>
         /// Calls the generator only when the key is absent and stores its result.
         /// </summary>
-        internal static TValue GetOrCreate<TKey, TValue>(Dictionary<TKey, TValue> dic, TKey key, Func<TValue> generator)
+        internal static TValue GetOrCreate<TKey, TValue>(this Dictionary<TKey, TValue> dic, TKey key, Func<TValue> generator)
         {
             TValue result;
             if (dic.TryGetValue(key, out result))
@@ -18,7 +18,7 @@ namespace Pribedex.License.Data.UsageTracker
             return result;
         }
 
-        internal static TValue Get<TKey, TValue>(Dictionary<TKey, TValue> dic, TKey key)
+        internal static TValue Get<TKey, TValue>(this Dictionary<TKey, TValue> dic, TKey key)
         {
             TValue result;
             if (dic.TryGetValue(key, out result))
