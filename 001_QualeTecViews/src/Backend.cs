@@ -358,7 +358,7 @@ namespace QualeTec.Views
 			LicenseWasRefreshed?.Invoke();
 		}
 
-		private static string GetLmAdminVersionByProbingLmadmin()
+		internal static string GetLmAdminVersionByProbingLmadmin()
 		{
 			var lmadminPath = WindowsRegistry.GetRegistry(RegistryHive.LocalMachine,
 				"SOFTWARE\\FNPlm\\License Server\\lmadmin", "root");
@@ -432,7 +432,7 @@ namespace QualeTec.Views
 			return regVal;
 		}
 
-		private static string GetLmAdminInstallDirFromPribedex()
+		internal static string GetLmAdminInstallDirFromPribedex()
 		{
 			var dir = WindowsRegistry.GetRegistry(RegistryHive.LocalMachine,
 				"Software\\PribeDex\\server4", "InstallDir");
@@ -721,7 +721,7 @@ namespace QualeTec.Views
 		/// App objects are cached by "Family/Id" and reused across refreshes, so bound UI items
 		/// keep their identity. Entries are never removed from mem.
 		/// </summary>
-		private App GenerateApp(Logic.App a)
+		internal App GenerateApp(Logic.App a)
 		{
 			var key = GenerateKey(a);
 
@@ -858,7 +858,7 @@ namespace QualeTec.Views
 			return "<not updated>";
 		}
 
-		private static void Update<T>(IEnumerable<T> src, ObservableCollection<T> dst, Action<T> onupdate)
+		internal static void Update<T>(IEnumerable<T> src, ObservableCollection<T> dst, Action<T> onupdate)
 		{
 			var del = new List<T>(dst);
 

@@ -53,6 +53,9 @@ namespace QualeTec.Views
             backgroundRunner.Start();
             AddFileWatcher(CommonPaths.SettingsXml, OnChangedConfigurationFiles);
             AddFileWatcher(CommonPaths.SettingsJsonOrXml, OnChangedConfigurationFiles);
+            // A licence file whose settings lost their MAC (an uninstall may have removed it) gets
+            // the MAC registered back before the settings are loaded.
+            RegisterLocalLicenseSettings();
             LoadSettings();
         }
 
@@ -409,7 +412,7 @@ namespace QualeTec.Views
                 LicenseSettings.MacAddress = autodetectmac.Mac;
                 LicenseSettings.MacName = autodetectmac.Name;
                 string err = null;
-                LicenseSettings.SaveXml(CommonPaths.SettingsXml, ref err);
+                LicenseSettings.SaveXml(CommonPaths.SettingsXml, out err);
                 if (err != null)
                 {
                     throw new Exception(err);

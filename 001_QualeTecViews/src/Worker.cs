@@ -1,4 +1,5 @@
 using Pribedex.Core;
+using Pribedex.Core.Wpf;
 using QualeTec.Logic;
 using System;
 using System.Collections.Generic;
@@ -233,7 +234,7 @@ namespace QualeTec.Views
             {
                 pendingActions.Clear(); //no need to keep on installing its broken
                                //not our fault. show it. and continue.
-                if (e2.GetException<Core.UserCancelException>() == null)
+                if (e2.GetException<Pribedex.Core.UserCancelException>() == null)
                 {
                     ExceptionDisplay.DisplayException(e2, "Error while installing!");
                 }
