@@ -333,7 +333,8 @@ namespace QualeTec.Logic
                         {
                             bool isHtml = HtmlCheck.IsHtml(content);
                             // Short plain-text server replies are added to the message. HTML or
-                            // longer text is saved to a temp file and opened with the shell.
+                            // longer text is saved to a temp file, which Windows opens with the
+                            // shell.
                             if (!isHtml && content.Length < 50)
                             {
                                 problem = problem + ". " + content;
@@ -343,7 +344,12 @@ namespace QualeTec.Logic
                                 string extension = isHtml ? "html" : "txt";
                                 string filenWithWebException = Settings.GetTemporaryFolder().SimpleFile("web_exception." + extension);
                                 File.WriteAllText(filenWithWebException, content);
-                                Process.Start(filenWithWebException);
+                                // Opening a document with the shell is Windows behaviour;
+                                // elsewhere the message names the saved file.
+                                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                                {
+                                    Process.Start(filenWithWebException);
+                                }
                                 problem += string.Format(".\nFull error message saved at {0}", filenWithWebException);
                             }
                         }
@@ -381,11 +387,12 @@ namespace QualeTec.Logic
 
         private XmlElement LoadXml(string url, string appsxml, string rootname)
         {
-            // The cache is written before parsing, so malformed XML still replaces the local copy
-            // even though the families stay unchanged.
+            // The cache is written only after the XML parses, so a failed fetch or malformed XML
+            // keeps the last good copy for the next start.
             string xml = Web.IsUrl(url) ? FetchString(url) : File.ReadAllText(url);
+            XmlElement root = Xml.FromSource(xml).Open(rootname);
             File.WriteAllText(appsxml, xml);
-            return Xml.FromSource(xml).Open(rootname);
+            return root;
         }
 
         private string FetchString(string url)

@@ -228,9 +228,8 @@ namespace QualeTec.Logic
 
         private static InstallResult InstallMsiPatch(string path, WaitOrNot wait, RunAs runas)
         {
-            // The path is not quoted, so a patch path with spaces splits into several arguments.
             // The exit code is not checked.
-            string msiArgs = "/p " + path;
+            string msiArgs = string.Format("/p \"{0}\"", path);
             Execute.ExecWaitOrNot(wait, "msiexec", msiArgs, runas);
             return new InstallResult();
         }
