@@ -114,6 +114,16 @@ namespace QualeTec.Views
         public bool IsInstalled => installed != null;
 
         /// <summary>
+        /// The misc groups the app refers to (links, documents, extra installs, requirements).
+        /// </summary>
+        public List<MiscGroup> Miscs => application.Miscs;
+
+        /// <summary>
+        /// The published versions' release notes, placed against the installed version.
+        /// </summary>
+        public List<ReleaseNote> ReleaseNotes => application.CreateReleaseNotes(installed).ToList();
+
+        /// <summary>
         /// The first published version, the newest.
         /// </summary>
         private Logic.Version Newest => application.PublishedVersions.FirstOrDefault();

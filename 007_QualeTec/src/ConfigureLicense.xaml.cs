@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Pribedex.License.Data;
-using Pribedex.License.Data.Client;
+using static Pribedex.License.Data.Client;
 using Pribedex.Core;
 using QualeTec.Views;
 
@@ -78,7 +78,7 @@ namespace QualeTec
         }
 
         protected Backend Backend { get; set; }
-        protected Settings Settings { get; set; }
+        protected Views.Settings Settings { get; set; }
 
         private bool HasChanged
         {

@@ -7,6 +7,9 @@ using System.Windows;
 using System.Windows.Controls;
 
 using QualeTec.Properties;
+using Core = Pribedex.Core;
+using Installer = QualeTec;
+using License = Pribedex.License;
 
 namespace QualeTec
 {
@@ -20,10 +23,10 @@ namespace QualeTec
             ToolTip tooltip = new ToolTip();
             tooltip.IsOpen = true; tooltip.IsOpen = false; //Workaround: Keep this AT THE TOP or any WPF code could cause a crash!
 
-            if (Settings.Default.IsRestarting)
+            if (Properties.Settings.Default.IsRestarting)
             {
-                Settings.Default.IsRestarting = false;
-                Settings.Default.Save();
+                Properties.Settings.Default.IsRestarting = false;
+                Properties.Settings.Default.Save();
                 Thread.Sleep(3000);
             }
 

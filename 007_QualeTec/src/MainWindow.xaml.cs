@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using CoreWpf.Annotations;
 using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Pribedex.Core;
@@ -16,6 +17,9 @@ using QualeTec.Logic.Miscs;
 using QualeTec.Properties;
 using QualeTec.Views;
 using Version = QualeTec.Logic.Version;
+using Backend = QualeTec.Views.Backend;
+using InstallerAction = QualeTec.Views.InstallerAction;
+using License = Pribedex.License;
 
 namespace QualeTec
 {
@@ -83,6 +87,7 @@ namespace QualeTec
             {
                 SetTrayMessage(string.Empty);
                 trayIcon.Icon = Properties.Resources.Application;
+                trayIcon.TrayMouseClick += (sender, args) => TrayIconClick(args);
                 this.StateChanged += (args, sender) => { };
                 // Closing with the X button hides the window to the tray instead of closing it.
                 // Only QuitNowPlease and RestartApp set UserSaidQuit first, which lets the close
@@ -533,7 +538,7 @@ namespace QualeTec
 
             try
             {
-                Execute.Exec(exe, string.Empty, Execute.RunAs.Normal);
+                Execute.Exec(exe, string.Empty, Execute.RunAs.CurrentUser);
             }
             catch (System.ComponentModel.Win32Exception)
             { }
@@ -1026,7 +1031,7 @@ namespace QualeTec
         {
             if (Backend == null)
                 return;
-            if (Backend.Settings.Update == UpdateType.Disable)
+            if (Backend.Settings.Update == UpdateType.DoNothing)
                 return;
             var url = Backend.CriticalMessageUrl;
             if (url.Length > 0 && url.StartsWith("install:"))
@@ -1036,7 +1041,7 @@ namespace QualeTec
                 {
                     var todoText = "update";
                     // In Copy mode, Yes opens the folder holding the update instead of running it.
-                    if (Backend.Settings.Update == UpdateType.Copy)
+                    if (Backend.Settings.Update == UpdateType.DownloadOnly)
                         todoText = "go to the folder";
                     // The WindowWrapper makes this window the owner of the Windows Forms message
                     // box.
@@ -1059,7 +1064,7 @@ namespace QualeTec
         {
             // With updates disabled, nothing is run or opened, even when an "install:" URL is
             // present.
-            if (Backend.Settings.Update == UpdateType.Disable)
+            if (Backend.Settings.Update == UpdateType.DoNothing)
             {
                 System.Windows.Forms.MessageBox.Show("A update was found before you opted out of updates. Please enable updates under settings again to update SSIN.",
                     "Update ignored",
@@ -1078,7 +1083,7 @@ namespace QualeTec
                     args += "/START=no";
                 // Only Run mode executes the file, with elevation. Every other mode opens the
                 // folder instead.
-                if (Backend.Settings.Update == UpdateType.Run)
+                if (Backend.Settings.Update == UpdateType.DownloadAndInstall)
                 {
                     Execute.Exec(exefile, args,Execute.RunAs.Administrator);
                 }
