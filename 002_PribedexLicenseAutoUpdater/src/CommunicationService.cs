@@ -60,10 +60,19 @@ namespace Pribedex.License.AutoUpdater
 
 			try
 			{
+				// Off Windows all instances of the pipe share one listening socket, closed with the last
+				// instance: an idle instance kept open keeps the clients that connect between two requests.
+				using var idleInstance = Environment.OSVersion.Platform != PlatformID.Win32NT
+					? new NamedPipeServerStream(PipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Byte)
+					: null;
 
 				while (!this.serviceShuttingDown)
 				{
-					using (pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.WriteThrough, 4028, 4028, security))
+					// Mono has neither message mode nor PipeSecurity: off Windows the pipe is a byte stream,
+					// which StreamString frames.
+					using (pipeServer = Environment.OSVersion.Platform != PlatformID.Win32NT
+						? new NamedPipeServerStream(PipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.WriteThrough, 4028, 4028)
+						: new NamedPipeServerStream(PipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.WriteThrough, 4028, 4028, security))
 					{
 						try
 						{
@@ -174,7 +183,7 @@ namespace Pribedex.License.AutoUpdater
 		{
 			CommunicationServiceLog.Debug("registration service shutting down");
 			this.serviceShuttingDown = true;
-			using (var pipeClient = new NamedPipeClientStream("pribedex_autoupdater_register"))
+			using (var pipeClient = new NamedPipeClientStream(PipeName))
 			{
 				pipeClient.Connect(100);
 			}
@@ -206,7 +215,7 @@ namespace Pribedex.License.AutoUpdater
 				return new CertificationResponse
 				{
 					Error = "no license settings specified",
-					Result = CertificationResponse.ResultStatus.ERROR
+					Result = CertificationResponse.ResultStatus.Error
 				};
 			}
 
@@ -218,13 +227,13 @@ namespace Pribedex.License.AutoUpdater
 					return new CertificationResponse
 					{
 						Error = updateLog.LastError,
-						Result = CertificationResponse.ResultStatus.ERROR
+						Result = CertificationResponse.ResultStatus.Error
 					};
 				}
 
 				return new CertificationResponse
 				{
-					Result = CertificationResponse.ResultStatus.CERTIFIED
+					Result = CertificationResponse.ResultStatus.Success
 				};
 			}
 			catch (Exception ex)
@@ -234,7 +243,7 @@ namespace Pribedex.License.AutoUpdater
 
 				return new CertificationResponse
 				{
-					Result = CertificationResponse.ResultStatus.ERROR,
+					Result = CertificationResponse.ResultStatus.Error,
 					Error = message
 				};
 			}
@@ -371,14 +380,14 @@ namespace Pribedex.License.AutoUpdater
 			{
 				return new UpdateSettingsResponse
 				{
-					Result = UpdateSettingsResponse.ResultStatus.ERROR,
+					Result = UpdateSettingsResponse.ResultStatus.Error,
 					Error = error
 				};
 			}
 
 			return new UpdateSettingsResponse
 			{
-				Result = UpdateSettingsResponse.ResultStatus.SUCCESS
+				Result = UpdateSettingsResponse.ResultStatus.Success
 			};
 		}
 
@@ -413,14 +422,14 @@ namespace Pribedex.License.AutoUpdater
 			{
 				return new UpdateLicenseResponse
 				{
-					Result = UpdateLicenseResponse.ResultStatus.ERROR,
+					Result = UpdateLicenseResponse.ResultStatus.Error,
 					Error = error
 				};
 			}
 
 			return new UpdateLicenseResponse
 			{
-				Result = UpdateLicenseResponse.ResultStatus.SUCCESS,
+				Result = UpdateLicenseResponse.ResultStatus.Success,
 				LicenseUpdateLog = newLogs.FirstOrDefault()
 			};
 		}
@@ -439,13 +448,13 @@ namespace Pribedex.License.AutoUpdater
 
 			if (!string.IsNullOrEmpty(error)) {
 				return new RereadLicenseResponse {
-					Result = RereadLicenseResponse.ResultStatus.ERROR,
+					Result = RereadLicenseResponse.ResultStatus.Error,
 					Error = error
 				};
 			}
 
 			return new RereadLicenseResponse {
-				Result = RereadLicenseResponse.ResultStatus.SUCCESS
+				Result = RereadLicenseResponse.ResultStatus.Success
 			};
 		}
 	}

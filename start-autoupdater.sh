@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Builds the licence auto-updater's console server (005) and starts it under Mono from its build
+# folder, together with what it needs here: the Kernel32 stand-in (built beside the exe by the build)
+# and the licence-server stand-in (stubs/LicenseServer) on http://127.0.0.1:8780/.
+# Ctrl+C, or SIGTERM to the server's mono process, stops the server; the stand-in stops with it.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build -nologo -v q 005_PribedexLicenseAutoUpdaterConsol/Pribedex.License.AutoUpdater.ConsoleServer.csproj
+dotnet build -nologo -v q stubs/LicenseServer/LicenseServer.csproj
+mono stubs/LicenseServer/bin/Debug/net48/LicenseServer.exe http://127.0.0.1:8780/ &
+standin=$!
+trap 'kill $standin' EXIT
+cd 005_PribedexLicenseAutoUpdaterConsol/bin/Debug/net48
+mono Pribedex.License.AutoUpdater.ConsoleServer.exe
