@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using log4net;
 using Pribedex.Core;
@@ -17,10 +19,8 @@ namespace Pribedex.License.AutoUpdater
     {
         #region Fields
         private static readonly ILog AutoUpdaterServiceLog = log4net.LogManager.GetLogger("autoupdater");
-        private readonly EventWaitHandle waitHandle = new AutoResetEvent(false);
-        private readonly object locker = new object();
+        private readonly BlockingCollection<ServiceTask> tasks = new BlockingCollection<ServiceTask>();
         private readonly object seatLocker = new object();
-        private readonly Queue<ServiceTask> tasks = new Queue<ServiceTask>();
         private readonly string autoUpdaterConfigPath;
         private Thread worker;
         private Thread updateEnquer;
@@ -204,6 +204,8 @@ namespace Pribedex.License.AutoUpdater
             this.watcher.Changed += this.OnChangedConfiguration;
             this.watcher.Created += this.OnChangedConfiguration;
             this.watcher.Deleted += this.OnChangedConfiguration;
+            // Editors that save by renaming a new file over the old one.
+            this.watcher.Renamed += this.OnChangedConfiguration;
             this.watcher.EnableRaisingEvents = true;
         }
 
@@ -257,56 +259,31 @@ namespace Pribedex.License.AutoUpdater
 
         private bool HasTaskEnqued(ServiceTask serviceTask)
         {
-            lock (this.locker)
-            {
-                return this.tasks.Contains(serviceTask);
-            }
+            return this.tasks.ToArray().Contains(serviceTask);
         }
 
         private void EnqueueTask(ServiceTask serviceTask)
         {
-            lock (this.locker)
-            {
-                this.tasks.Enqueue(serviceTask);
-            }
-
-            this.waitHandle.Set();
+            this.tasks.Add(serviceTask);
         }
 
         private void RunThread()
         {
-            while (!this.serviceShuttingDown)
+            foreach (var task in this.tasks.GetConsumingEnumerable())
             {
-                Action taskAction = null;
-                lock (this.locker)
+                if (task == null)
                 {
-                    if (this.tasks.Count > 0)
-                    {
-                        var task = this.tasks.Dequeue();
-                        if (task == null)
-                        {
-                            // null is the stop marker that Stop() enqueues.
-                            break;
-                        }
-
-                        taskAction = task.TaskAction;
-                    }
+                    // null is the stop marker that Stop() enqueues.
+                    break;
                 }
 
-                if (taskAction != null)
-                {
-                    taskAction();
-                }
-                else
-                {
-                    this.waitHandle.WaitOne();
-                }
+                task.TaskAction();
             }
         }
 
         public void Dispose()
         {
-            this.waitHandle.Close();
+            this.tasks.Dispose();
         }
     }
 }
