@@ -40,6 +40,19 @@ namespace Pribedex.Tests
         }
 
         [Fact]
+        public void LicenseSettingsWithoutAMacLoadBack()
+        {
+            var path = TempFile.Path("settings.xml");
+            string error;
+            new LicenseSettings().SaveXml(path, out error);
+
+            var loaded = LicenseSettings.LoadXml(path, out error);
+
+            Assert.Null(error);
+            Assert.Equal(string.Empty, loaded.MacAddress);
+        }
+
+        [Fact]
         public void LicenseSettingsFromAMissingFileGivesTheError()
         {
             var path = TempFile.Path("missing.xml");

@@ -300,6 +300,10 @@ namespace Pribedex.License.Data
 
         private static string ReadMac(string s)
         {
+            // No MAC chosen yet (the default) stays empty; RegisterLocalLicenseSettings fills it in.
+            if (string.IsNullOrEmpty(s))
+                return s;
+
             var mac = new MacAddress { Mac = s };
 
             return mac.GetFlexeraCompatibleMac();
