@@ -31,6 +31,23 @@ namespace Pribedex.Core
         }
 
         /// <summary>
+        /// Writes to local machine hive
+        /// </summary>
+        /// <param name="keyPath">
+        /// The registry key path.
+        /// </param>
+        /// <param name="valueName">
+        /// The registry value name.
+        /// </param>
+        /// <param name="val">
+        /// The value to store in the registry.
+        /// </param>
+        public static void LocalMachine(string keyPath, string valueName, string val)
+        {
+            WriteRegistry(RegistryHive.LocalMachine, keyPath, valueName, val);
+        }
+
+        /// <summary>
         /// Reads from current user hive
         /// </summary>
         /// <param name="keyPath">
