@@ -26,7 +26,12 @@ namespace Pribedex.Tests
     /// </summary>
     public sealed class AutoUpdaterServer : IDisposable
     {
-        private static readonly string[] Files = { CommonPaths.SettingsXml, CommonPaths.SettingsJsonOrXml };
+        private static readonly string[] Files =
+        {
+            CommonPaths.SettingsXml, CommonPaths.SettingsJsonOrXml, CommonPaths.LicensePath, CommonPaths.PathToTrackFile,
+            CommonPaths.PathToTrackedFeatures, CommonPaths.PribedexOpt, CommonPaths.PribedexOptJson,
+            Path.Combine(Path.GetDirectoryName(CommonPaths.LicensePath), "checkouts.txt"),
+        };
         private readonly string backup = TempFile.Path("backup");
         private readonly LicenseServer licenseServer;
         private readonly Runner runner = new Runner();
