@@ -52,6 +52,15 @@ namespace Pribedex.Tests
             Assert.Equal(string.Empty, loaded.MacAddress);
         }
 
+        [Theory]
+        [InlineData("00-1A-2B-3C-4D-5E", true)]
+        [InlineData("00-1A-2B-3C-4D-5E-6F", false)]
+        [InlineData("x00:1a:2b:3c:4d:5e", false)]
+        public void MacIsValidOnlyForAWholeAddress(string mac, bool valid)
+        {
+            Assert.Equal(valid, new MacAddress { Mac = mac }.MacIsValid);
+        }
+
         [Fact]
         public void LicenseSettingsFromAMissingFileGivesTheError()
         {

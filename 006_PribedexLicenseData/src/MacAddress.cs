@@ -19,7 +19,7 @@ namespace Pribedex.License.Data
         /// Accepts 12 alphanumerics, or six hex pairs joined by '-' or ':', or three groups of four
         /// hex digits.
         /// </summary>
-        public static readonly Regex MacAddressRegex = new Regex(@"^([a-zA-Z0-9]{12})|(([a-fA-F0-9]{2}-){5}[a-fA-F0-9]{2})|(([a-fA-F0-9]{2}:){5}[a-fA-F0-9]{2})|(([a-fA-F0-9]{4}.){2}[a-fA-F0-9]{4})$");
+        public static readonly Regex MacAddressRegex = new Regex(@"^(?:([a-zA-Z0-9]{12})|(([a-fA-F0-9]{2}-){5}[a-fA-F0-9]{2})|(([a-fA-F0-9]{2}:){5}[a-fA-F0-9]{2})|(([a-fA-F0-9]{4}.){2}[a-fA-F0-9]{4}))$");
         public static readonly Regex FlexeraMacAddressRegex = new Regex(@"^([a-zA-Z0-9]{12})$");
 
         public string Description = string.Empty;
