@@ -69,6 +69,8 @@ namespace Pribedex.Tests
 
             File.WriteAllText(Path.Combine(cat.Root, "apps.xml"), "<apps><family");
             Assert.ThrowsAny<Exception>(() => backend.Refresh(cat.Settings));
+            File.WriteAllText(Path.Combine(cat.Root, "apps.xml"), "<apps><family visible='true'/></apps>");
+            Assert.Equal("Missing attribute name in family", Assert.ThrowsAny<Exception>(() => backend.Refresh(cat.Settings)).Message);
             var restarted = new Backend();
             Assert.Equal(new[] { "editor" }, restarted.VisibleApplications.Select(a => a.Id));
         }
@@ -169,13 +171,13 @@ namespace Pribedex.Tests
         }
 
         [Fact]
-        public void DownloadOnlyLaysOutFamilyAndVersionFoldersAndRefusesAMissingDirectory()
+        public void DownloadOnlyBringsDownThisMachinesPlatformIntoFamilyAndVersionFoldersAndRefusesAMissingDirectory()
         {
             var cat = new Catalogue();
             var hash = cat.Installer("Fam", "Tool 1.2.-1", "tool.sh", "exit 0");
             var backend = cat.Refresh(
                 "<family name='Fam' visible='true'><app name='Tool' id='tool'><version id='1.2'>" +
-                "<install system='' src='tool.sh' hash='" + hash + "'/></version></app></family>");
+                "<install system='win64' src='tool.sh' hash='" + hash + "'/></version></app></family>");
             var version = backend.VisibleApplications.Single().PublishedVersions.Single();
             var settings = cat.Settings;
             settings.DownloadOnly = true;

@@ -142,9 +142,7 @@ namespace QualeTec.Logic
                 {
                     if (settings.DownloadOnly)
                     {
-                        // Download-only uses PreferredPlatform as it is, which can be Unknown,
-                        // while installing resolves the real platform.
-                        foreach (var instc in version.GetInstallCommandsForTypeAndPlatform(settings.PreferredPlatform, installType))
+                        foreach (var instc in version.GetInstallCommandsForTypeAndPlatform(settings.Platform, installType))
                         {
                             PathBuilder targetDownloadPath = version.SuggestDownloadOnlyFileName(settings, true);
                             // skip outer dirname
@@ -198,10 +196,13 @@ namespace QualeTec.Logic
             string url = s.RootUrl + "apps.xml";
             string appsxml = LocalAppsXml;
 
-            XmlElement input = LoadXml(url, appsxml, "apps");
+            XmlElement input = LoadXml(url, "apps");
 
             //do not replace if the above throws excpetion
             families = new FamilyList(input);
+            // The cache is written only once the families have loaded, so a failed fetch or a
+            // catalogue that can't be loaded keeps the last good copy for the next start.
+            File.WriteAllText(appsxml, input.OwnerDocument.OuterXml);
 
             // Null title and message seem to signal that the catalogue has changed, not to show a
             // notification.
@@ -385,14 +386,10 @@ namespace QualeTec.Logic
             return url.Replace(" ", "%20");
         }
 
-        private XmlElement LoadXml(string url, string appsxml, string rootname)
+        private XmlElement LoadXml(string url, string rootname)
         {
-            // The cache is written only after the XML parses, so a failed fetch or malformed XML
-            // keeps the last good copy for the next start.
             string xml = Web.IsUrl(url) ? FetchString(url) : File.ReadAllText(url);
-            XmlElement root = Xml.FromSource(xml).Open(rootname);
-            File.WriteAllText(appsxml, xml);
-            return root;
+            return Xml.FromSource(xml).Open(rootname);
         }
 
         private string FetchString(string url)

@@ -122,8 +122,7 @@ namespace QualeTec.Logic
                 case 1637: return                            "This patch package cannot be processed by the Windows Installer service. You must install a Windows service pack that contains a newer version of the Windows Installer service.";
                 case 1638: return                            "Another version of this product is already installed. Installation of this version cannot continue. To configure or remove the existing version of this product, use Add/Remove Programs on the Control Panel.";
                 case 1639: return                            "Invalid command line argument. Consult the Windows Installer SDK for detailed command line help.";
-                // 3010 never reaches InstallResult.RequestRestart; InstallMsi throws on it like
-                // any other non-zero code.
+                // InstallMsi does not throw on 3010; it sets InstallResult.RequestRestart instead.
                 case 3010: return                            "A restart is required to complete the install. This does not include installs where the ForceReboot action is run. Note that this error will not be available until future version of the installer.";
 
                 default:
@@ -214,10 +213,13 @@ namespace QualeTec.Logic
             if (!string.IsNullOrEmpty(customfolder))
                 msiArgs += string.Format(" INSTALLDIR=\"{0}\"", customfolder);
 
-            // runas is not passed here, so msiexec runs with the default elevation of
-            // ExecWaitOrNot.
-            int r = Execute.ExecWaitOrNot(wait, "msiexec", msiArgs);
-            // Any non-zero code, 3010 (restart needed) included, is reported as an MsiException.
+            int r = Execute.ExecWaitOrNot(wait, "msiexec", msiArgs, runas);
+            // 3010 (installed, restart needed) succeeds with a restart request; any other
+            // non-zero code is reported as an MsiException.
+            if (r == 3010)
+            {
+                return new InstallResult { RequestRestart = true };
+            }
             if (r != 0)
             {
                 string error = GetMsiError(r);
@@ -260,9 +262,7 @@ namespace QualeTec.Logic
                 return InstallCustom(wait, path, logFile, runas, custom, customFolder);
             }
 
-            // The extension comparison is case-sensitive, so ".MSI" falls through to the
-            // unknown-installation exception.
-            string extention = Path.GetExtension(path);
+            string extention = Path.GetExtension(path).ToLowerInvariant();
             if (extention == ".exe")
             {
                 return InstallNsis(customFolder, path, wait, runas);
