@@ -112,7 +112,7 @@ namespace Pribedex.Core
         public static bool IsWin10OrHigher()
         {
             // Environment.OSVersion reports 6.2 on Windows 8.1 and later unless the application
-            // manifest declares support for them, so this can be false on Windows 10.
+            // manifest declares support for them, as QualeTec's app.manifest does.
             return GreaterThan(Environment.OSVersion, PlatformID.Win32NT, 10, 0);
         }
 

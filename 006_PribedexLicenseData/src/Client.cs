@@ -279,10 +279,9 @@ namespace Pribedex.License.Data
             }
             catch (UnauthorizedAccessException)
             {
-                // Appended straight after the question mark with no separator, so the message
-                // reads as one run-on sentence.
+                // The user is named on a line of its own, as in the timeout message.
                 var message = $"Current user is {Environment.UserName} == {Environment.UserDomainName}";
-                throw new RequestException("Unable to access the named pipe. Is the service running and do you have the required user rights?"
+                throw new RequestException("Unable to access the named pipe. Is the service running and do you have the required user rights?\n"
                                            + message);
             }
         }

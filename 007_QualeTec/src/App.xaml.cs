@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Pribedex.Core.Wpf;
 
 namespace QualeTec
@@ -16,6 +17,16 @@ namespace QualeTec
         public static void DisplayException(Exception ex)
         {
             ExceptionDisplay.DisplayException(ex, "QualeTec error");
+        }
+
+        /// <summary>
+        /// An exception no handler caught, such as "Uninstall currently unsupported", is shown
+        /// and the program goes on.
+        /// </summary>
+        private void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        {
+            DisplayException(e.Exception);
+            e.Handled = true;
         }
 
         private void AppList_Loaded(object sender, RoutedEventArgs e)

@@ -105,10 +105,6 @@ namespace QualeTec
                 try
                 {
                     InitializeComponent();
-                    // The logger flags are set before the Backend is constructed, so everything
-                    // the backend logs from then on follows the command-line settings.
-                    Logger.DebugInformationIsRequested = CommandLine.DebugInfo;
-                    Logger.FatalWarnings = CommandLine.FatalWarnings;
                     backend = new Backend(
                         GeneratedData.BuildHash,
                         onErrorUpdate,
@@ -144,14 +140,19 @@ namespace QualeTec
                     MessageBox.Show(e.ToString());
             }
 
-            // Options must be registered before ParseArgs. "-exit" quits immediately while
-            // parsing, without the update prompt.
+            // Options must be registered before ParseArgs: CommandLine adds its switches (-log,
+            // -fatal, -nop, -debug) when its class is initialized. "-exit" quits immediately
+            // while parsing, without the update prompt.
+            RuntimeHelpers.RunClassConstructor(typeof(CommandLine).TypeHandle);
             CmdLine.Global.Add<bool>("-hidden", x => hidden = x, new Extra().Help("Start as hidden"), bool.Parse);
             CmdLine.Global.AddFunction("-exit", (ref Running r, ref ArgumentList l, string n) => QuitNowPlease(CheckUpdate.No), new Extra());
             CmdLine.Global.ParseArgs(
                 s=> System.Windows.Forms.MessageBox.Show(s,"Information!",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Information),
                 s => System.Windows.Forms.MessageBox.Show(s, "Error!", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error)
             );
+            // The logger flags follow the command line from here on.
+            Logger.DebugInformationIsRequested = CommandLine.DebugInfo;
+            Logger.FatalWarnings = CommandLine.FatalWarnings;
 
             // Show() creates the window handle, which triggers OnSourceInitialized and hooks
             // WndProc, so WM_SHOWME and WM_PLSKILLMENOW still reach a window that starts hidden.
