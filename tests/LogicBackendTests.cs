@@ -135,7 +135,7 @@ namespace Pribedex.Tests
         }
 
         [Fact]
-        public void MsiInstallsThroughMsiexecAndANonZeroCodeIsAnMsiException()
+        public void MsiAndMspInstallThroughMsiexecAndANonZeroCodeIsAnMsiException()
         {
             var cat = new Catalogue();
             var msi = "pack-" + cat.Id + ".msi";
@@ -161,12 +161,15 @@ namespace Pribedex.Tests
                 var ex = Assert.ThrowsAny<Exception>(() => Install(backend, cat.Settings, version));
                 var msiEx = ex.GetException<MsiException>();
                 Assert.Equal("Failed to install msi, error #2: Unknown error", msiEx.Message);
-                Assert.Contains(Settings.GetTemporaryFolder().SimpleFile(msp), File.ReadAllLines(Path.Combine(failing, "args.txt")));
+                var args = File.ReadAllLines(Path.Combine(failing, "args.txt"));
+                Assert.Contains(Settings.GetTemporaryFolder().SimpleFile(msp), args);
+                Assert.DoesNotContain("/i", args);
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
                 FileUtil.DeleteFile(Settings.GetTemporaryFolder().SimpleFile(msi), false);
+                FileUtil.DeleteFile(Settings.GetTemporaryFolder().SimpleFile(msp), false);
             }
         }
 
@@ -312,17 +315,20 @@ namespace Pribedex.Tests
         }
 
         [Fact]
-        public void CustomCommandExitCodesMapToOkRestartFailAndTheDefaultFail()
+        public void CustomCommandExitCodesMapToOkRestartFailAndTheDefaultFailAndAFailingExeFails()
         {
             var cat = new Catalogue();
             var script = "codes-" + cat.Id + ".sh";
             var hash = cat.Installer("Fam", "Codes 1.0.-1", script, "exit $1");
+            var exe = "fails-" + cat.Id + ".exe";
+            var exeHash = cat.Installer("Fam", "Codes 1.0.-1", exe, "exit 2");
             var install = "<install system='' type='{0}' src='" + script + "' hash='" + hash + "' customcmd='/bin/sh' customarg='\"${{PATH}}\" {0}' default='fail'>" +
                 "<installerror><on code='0'><ok/></on><on code='3'><restart/><ok/></on><on code='5'><fail message='disk full'/></on></installerror></install>";
             var backend = cat.Refresh(
                 "<family name='Fam' visible='true'><app name='Codes' id='codes'>" +
                 string.Concat(new[] { 0, 3, 5, 7 }.Select(c => "<installtype id='" + c + "' name='c" + c + "' description='d'/>")) +
-                "<version id='1.0'>" + string.Concat(new[] { 0, 3, 5, 7 }.Select(c => string.Format(install, c))) + "</version></app></family>");
+                "<installtype id='exe' name='exe' description='d'/><version id='1.0'>" + string.Concat(new[] { 0, 3, 5, 7 }.Select(c => string.Format(install, c))) +
+                "<install system='' type='exe' src='" + exe + "' hash='" + exeHash + "'/></version></app></family>");
             var app = backend.VisibleApplications.Single();
             var version = app.AllVersions.Single();
             Func<string, InstallResult> run = code =>
@@ -337,10 +343,12 @@ namespace Pribedex.Tests
                 Assert.True(run("3").RequestRestart);
                 Assert.EndsWith("\n5: disk full", ExceptionUtil.GenerateString(Assert.ThrowsAny<Exception>(() => run("5"))).Replace("\r", string.Empty));
                 Assert.EndsWith("\n7: Unknown error", ExceptionUtil.GenerateString(Assert.ThrowsAny<Exception>(() => run("7"))).Replace("\r", string.Empty));
+                Assert.EndsWith("\n2: Unknown error", ExceptionUtil.GenerateString(Assert.ThrowsAny<Exception>(() => run("exe"))).Replace("\r", string.Empty));
             }
             finally
             {
                 FileUtil.DeleteFile(Settings.GetTemporaryFolder().SimpleFile(script), false);
+                FileUtil.DeleteFile(Settings.GetTemporaryFolder().SimpleFile(exe), false);
             }
         }
 
@@ -381,6 +389,22 @@ namespace Pribedex.Tests
                 new[] { "3.0 Future", "2.0 Current", "1.0 Installed" },
                 app.CreateReleaseNotes(installed).Select(n => n.Title + " " + n.State));
             Assert.All(app.CreateReleaseNotes(null), n => Assert.Equal(ReleaseNote.StateType.Future, n.State));
+        }
+
+        [Fact]
+        public void StopRunsTheTasksQueuedBeforeIt()
+        {
+            var ran = new List<string>();
+            var runner = new QueueTaskRunner();
+            runner.Start();
+            foreach (var name in new[] { "a", "b", "c" })
+            {
+                runner.EnqueueTask(new QueueTaskRunner.Task(name, () => { Thread.Sleep(50); ran.Add(name); }));
+            }
+
+            runner.Stop();
+
+            Assert.Equal(new[] { "a", "b", "c" }, ran);
         }
 
         /// <summary>

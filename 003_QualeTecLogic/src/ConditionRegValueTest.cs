@@ -29,9 +29,9 @@ namespace QualeTec.Logic
 			try
 			{
 				// A bad method or type is reported without failing, keeping the Equal and String
-				// defaults set above.
-				this.method = Util.EnumParse<ParseMethod>(Xml.GetAttributeString(e, "method", "equal"), "reg value test method");
+				// defaults set above. The type comes first, so a bad method leaves it read.
 				this.type = Util.EnumParse<ParseType>(Xml.GetAttributeString(e, "type", "string"), "reg value test type");
+				this.method = Util.EnumParse<ParseMethod>(Xml.GetAttributeString(e, "method", "equal"), "reg value test method");
 			}
 			catch(Exception ex)
 			{

@@ -122,7 +122,8 @@ namespace QualeTec.Logic
                 case 1637: return                            "This patch package cannot be processed by the Windows Installer service. You must install a Windows service pack that contains a newer version of the Windows Installer service.";
                 case 1638: return                            "Another version of this product is already installed. Installation of this version cannot continue. To configure or remove the existing version of this product, use Add/Remove Programs on the Control Panel.";
                 case 1639: return                            "Invalid command line argument. Consult the Windows Installer SDK for detailed command line help.";
-                // InstallMsi does not throw on 3010; it sets InstallResult.RequestRestart instead.
+                // InstallMsi and InstallMsiPatch do not throw on 3010; they set
+                // InstallResult.RequestRestart instead.
                 case 3010: return                            "A restart is required to complete the install. This does not include installs where the ForceReboot action is run. Note that this error will not be available until future version of the installer.";
 
                 default:
@@ -230,10 +231,15 @@ namespace QualeTec.Logic
 
         private static InstallResult InstallMsiPatch(string path, WaitOrNot wait, RunAs runas)
         {
-            // The exit code is not checked.
+            // The exit code is read as in InstallMsi: 3010 asks for a restart, any other non-zero
+            // code is an MsiException.
             string msiArgs = string.Format("/p \"{0}\"", path);
-            Execute.ExecWaitOrNot(wait, "msiexec", msiArgs, runas);
-            return new InstallResult();
+            int r = Execute.ExecWaitOrNot(wait, "msiexec", msiArgs, runas);
+            if (r != 0 && r != 3010)
+            {
+                throw new MsiException(r, GetMsiError(r));
+            }
+            return new InstallResult { RequestRestart = r == 3010 };
         }
 
         private static InstallResult InstallNsis(string customfolder, string path, WaitOrNot wait, RunAs runas)
@@ -245,9 +251,13 @@ namespace QualeTec.Logic
                 // other switches.
                 src = string.Format(" /D={0}", customfolder);
             }
-            // /S runs silently and SetShellVarContext=all installs for all users. The exit code is
-            // ignored, so a failed exe install still returns success.
-            Execute.ExecWaitOrNot(wait, path, "/S /SetShellVarContext=all" + src, runas);
+            // /S runs silently and SetShellVarContext=all installs for all users. A non-zero exit
+            // code fails the install.
+            int r = Execute.ExecWaitOrNot(wait, path, "/S /SetShellVarContext=all" + src, runas);
+            if (r != 0)
+            {
+                throw new Exception(string.Format("{0}: Unknown error", r));
+            }
             return new InstallResult();
         }
 

@@ -72,7 +72,10 @@ namespace QualeTec.Logic
 
 		public bool HasTaskEnqued(Task serviceTask)
 		{
-			return tasks.Contains(serviceTask);
+			lock (queueLock)
+			{
+				return tasks.Contains(serviceTask);
+			}
 		}
 
 		public void Start()
@@ -87,9 +90,9 @@ namespace QualeTec.Logic
 		/// </summary>
 		public void Stop()
 		{
-			runnerIsShuttingDown = true;
 			EnqueueTask(null);
 			worker.Join();
+			runnerIsShuttingDown = true;
 		}
 
 		/// <summary>
