@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Pribedex.License.AutoUpdater;
 using Pribedex.License.Data;
 using Stubs.LicenseServer;
@@ -34,7 +35,7 @@ namespace Pribedex.Tests
         };
         private readonly string backup = TempFile.Path("backup");
         private readonly LicenseServer licenseServer;
-        private readonly Runner runner = new Runner();
+        public readonly Runner Runner = new Runner();
 
         public AutoUpdaterServer()
         {
@@ -53,14 +54,14 @@ namespace Pribedex.Tests
             port.Stop();
             this.licenseServer = new LicenseServer(this.ServerUrl);
             this.licenseServer.Start();
-            this.runner.Start();
+            this.Runner.Start();
         }
 
         public string ServerUrl { get; }
 
         public void Dispose()
         {
-            this.runner.Stop();
+            this.Runner.Stop();
             this.licenseServer.Dispose();
             this.Reset();
             foreach (var file in Directory.GetFiles(this.backup))
@@ -180,15 +181,35 @@ namespace Pribedex.Tests
         }
 
         [Fact]
-        public void ARequestWithNoKnownPartIsAnsweredUnknown()
+        public void ARequestWithNoKnownPartIsAnsweredUnknownAlsoWhenItArrivesInPieces()
         {
             using (var pipe = new NamedPipeClientStream(".", "pribedex_autoupdater_communication_service", PipeDirection.InOut))
             {
                 pipe.Connect(1000);
-                var ss = new StreamString(pipe);
-                ss.WriteString("{}");
+                // "{}" in UTF-16 after its two-byte length, the "}" sent a moment later.
+                pipe.Write(new byte[] { 0, 4, (byte)'{', 0 }, 0, 4);
+                pipe.Flush();
+                Thread.Sleep(200);
+                pipe.Write(new byte[] { (byte)'}', 0 }, 0, 2);
 
-                Assert.Equal("unknown request type", Serializer.Deserialize<Response>(ss.ReadString()).ErrorResponse);
+                Assert.Equal("unknown request type", Serializer.Deserialize<Response>(new StreamString(pipe).ReadString()).ErrorResponse);
+            }
+        }
+
+        [Fact]
+        public void StoppingTheRunnerEndsThePipeService()
+        {
+            this.server.Runner.Stop();
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", "pribedex_autoupdater_communication_service", PipeDirection.InOut))
+                {
+                    Assert.ThrowsAny<Exception>(() => pipe.Connect(100));
+                }
+            }
+            finally
+            {
+                this.server.Runner.Start();
             }
         }
 

@@ -205,6 +205,11 @@ namespace Pribedex.Tests
             Assert.Equal("10:01:00-10:02:00 bob,alice,eve", $"{span.Start}-{span.End} {string.Join(",", span.Users.Select(u => u.Name))}");
             Assert.Equal(0, designer.OpenIndex);
             Assert.Null(usage.GetFeatatureList(T.AddDays(1), false));
+
+            // Reduced data keeps the peak, and the next sample at it opens a new span.
+            usage.ReduceData();
+            usage.Add(Sample(T.AddMinutes(3), "alice", "eve"), TimeSpan.FromMinutes(2));
+            Assert.Equal("10:03:00", Assert.Single(designer.Spans).Start.ToString());
         }
 
         [Fact]
@@ -226,6 +231,12 @@ namespace Pribedex.Tests
             Assert.Equal(new[] { T.AddMinutes(2), T.AddMinutes(5) }, new[] { missing.Start, missing.End });
             Assert.Equal("lmutil not found", Assert.Single(missing.Errors).Message);
             Assert.Equal(3, designer.Spans.Count);
+        }
+
+        [Fact]
+        public void ADumpListsTheItemsOfAListOfStrings()
+        {
+            Assert.EndsWith(": Names=[1: String: Empty=<empty>, Length=2]", Reflect.ToString(new { Names = new[] { "ab" }.ToList() }));
         }
 
         [Fact]

@@ -30,8 +30,7 @@ namespace Pribedex.License.Data
 
             if (!RegexLicenseName.Match(name).Success)
             {
-                // No space before "is", so the name runs into the message.
-                code = name + "is a badly formatted license name";
+                code = name + " is a badly formatted license name";
                 return false;
             }
             

@@ -31,7 +31,12 @@ namespace Pribedex.License.Data
             if (byteValue == -1) return null;
             len += byteValue;
             var inBuffer = new byte[len];
-            stream.Read(inBuffer, 0, len);
+            // A pipe or socket may hand the text over in several pieces: read until all of it has
+            // come or the stream ends.
+            var read = 0;
+            int count;
+            while (read < len && (count = stream.Read(inBuffer, read, len - read)) > 0)
+                read += count;
             return encoding.GetString(inBuffer);
         }
 

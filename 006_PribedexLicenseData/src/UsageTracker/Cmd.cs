@@ -10,20 +10,18 @@ namespace Pribedex.License.Data.UsageTracker
         {
             try
             {
-                using (new Process())
+                using (Process shit = new Process()
                 {
-                    Process shit = new Process()
+                    StartInfo =
                     {
-                        StartInfo =
-                        {
-                            UseShellExecute = false,
-                            RedirectStandardOutput = true,
-                            FileName = run,
-                            Arguments = args,
-                            WorkingDirectory = dir,
-                        }
-                    };
-
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true,
+                        FileName = run,
+                        Arguments = args,
+                        WorkingDirectory = dir,
+                    }
+                })
+                {
                     shit.Start();
                     var result = shit.StandardOutput.ReadToEnd();
                     shit.WaitForExit();

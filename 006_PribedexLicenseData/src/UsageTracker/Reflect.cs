@@ -98,7 +98,7 @@ namespace Pribedex.License.Data.UsageTracker
                 {
                     string separator = first ? ": " : ", ";
                     first = false;
-                    string itemValue = ToString(item.GetType(), item);
+                    string itemValue = item == null ? "<null>" : ToString(item.GetType(), item);
                     result += separator + itemValue;
                 }
 
@@ -115,7 +115,8 @@ namespace Pribedex.License.Data.UsageTracker
                 yield return new KeyValuePair<string, object>(field.Name, field.GetValue(c));
             }
 
-            foreach (PropertyInfo property in tc.GetProperties())
+            // Indexers, such as a string's characters, have no value without an index.
+            foreach (PropertyInfo property in tc.GetProperties().Where(p => p.GetIndexParameters().Length == 0))
             {
                 yield return new KeyValuePair<string, object>(property.Name, property.GetValue(c, null));
             }

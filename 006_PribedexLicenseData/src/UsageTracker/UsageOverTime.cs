@@ -249,7 +249,7 @@ namespace Pribedex.License.Data.UsageTracker
     public partial class UsageOverTime
     {
         /// <summary>
-        /// Drops every span but keeps the peak counts and open indices.
+        /// Drops every span but keeps the peak counts; with no span left, none is open.
         /// </summary>
         public void ReduceData()
         {
@@ -258,6 +258,7 @@ namespace Pribedex.License.Data.UsageTracker
                 foreach (var f in fl.Value.Features)
                 {
                     f.Spans.Clear();
+                    f.OpenIndex = -1;
                 }
             }
 
