@@ -61,7 +61,7 @@ namespace QualeTec
             catch (Exception ex)
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message, "Installer problem", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                Application.Current.Shutdown();
+                Application.Current?.Shutdown();
             }
             finally
             {

@@ -40,14 +40,13 @@ namespace QualeTec
                 {
                     return;
                 }
-                // A nullable enum such as Color? passes the check, but the original nullable type
-                // is what gets stored.
+                // A nullable enum such as Color? is stored as its enum type, whose values are listed.
                 var enumType = Nullable.GetUnderlyingType(value) ?? value;
                 if (enumType.IsEnum == false)
                 {
                     throw new ArgumentException("Type must be an Enum.");
                 }
-                _enumType = value;
+                _enumType = enumType;
             }
         }
 
