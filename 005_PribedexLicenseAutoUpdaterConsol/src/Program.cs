@@ -8,7 +8,7 @@ namespace Pribedex.License.AutoUpdater.ConsoleServer
 	{
 		private static readonly ILog ConsoleServerLog = LogManager.GetLogger("consoleserver");
 
-		delegate bool ShutdownHandler();
+		delegate bool ShutdownHandler(uint ctrlType);
 		
 		/// <summary>
 		/// Kept in a static field so the delegate stays reachable while Windows holds it; a
@@ -33,7 +33,7 @@ namespace Pribedex.License.AutoUpdater.ConsoleServer
 
 			Runner runner = new Runner();
 
-			shutdownHandler += () =>
+			shutdownHandler += ctrlType =>
 			{
 				runner.Stop();
 				// Returning false passes the event to the next handler, so the process still

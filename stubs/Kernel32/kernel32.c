@@ -2,15 +2,19 @@
  * Stand-in for the Windows console API's SetConsoleCtrlHandler (Kernel32), which
  * 005 Program.Main calls through DllImport("Kernel32"). Built as libKernel32.so beside the
  * console server's exe, where Mono finds it. On SIGINT or SIGTERM the registered handler is
- * called on this library's own thread; when it returns false the signal's default action
- * ends the process, as the default console handler does on Windows.
+ * called on this library's own thread, with CTRL_C_EVENT for SIGINT and CTRL_CLOSE_EVENT for
+ * SIGTERM; when it returns false the signal's default action ends the process, as the default
+ * console handler does on Windows.
  */
 #include <pthread.h>
 #include <semaphore.h>
 #include <signal.h>
 #include <string.h>
 
-typedef int (*ctrl_handler)(void);
+typedef int (*ctrl_handler)(unsigned int ctrl_type);
+
+#define CTRL_C_EVENT 0
+#define CTRL_CLOSE_EVENT 2
 
 static ctrl_handler handler;
 static sem_t raised;
@@ -28,7 +32,7 @@ static void *call_handler(void *unused)
 	for (;;) {
 		while (sem_wait(&raised) != 0) {
 		}
-		if (handler == 0 || !handler()) {
+		if (handler == 0 || !handler(last_signal == SIGINT ? CTRL_C_EVENT : CTRL_CLOSE_EVENT)) {
 			signal(last_signal, SIG_DFL);
 			raise(last_signal);
 		}
