@@ -167,8 +167,8 @@ namespace Pribedex.Core
             // same as a missing value.
             try
             {
-                var parentKey = RegistryKey.OpenBaseKey(root, view);
-                var key = parentKey.OpenSubKey(keyPath);
+                using var parentKey = RegistryKey.OpenBaseKey(root, view);
+                using var key = parentKey.OpenSubKey(keyPath);
 
                 if (key == null)
                 {

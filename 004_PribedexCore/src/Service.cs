@@ -20,7 +20,7 @@ namespace Pribedex.Core
         {
             // The constructor does not check that the service exists. The first Status read throws
             // InvalidOperationException if it does not.
-            var sc = new ServiceController(serviceName);
+            using var sc = new ServiceController(serviceName);
             // Any pending transition is settled first, so the test below sees only Running, Paused
             // or Stopped.
             WaitForPending(sc);
@@ -97,7 +97,7 @@ namespace Pribedex.Core
                 processStartInfo.Verb = "runas";
             }
 
-            var process = new Process { StartInfo = processStartInfo };
+            using var process = new Process { StartInfo = processStartInfo };
             process.Start();
             process.WaitForExit();
         }

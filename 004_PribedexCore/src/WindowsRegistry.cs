@@ -121,7 +121,8 @@ namespace Pribedex.Core
         {
             // No exception is caught here, so an access or path error reaches the caller instead
             // of becoming null.
-            var key = RegistryKey.OpenBaseKey(hive, registryView).OpenSubKey(path);
+            using var baseKey = RegistryKey.OpenBaseKey(hive, registryView);
+            using var key = baseKey.OpenSubKey(path);
 
             if (key == null)
             {
