@@ -254,7 +254,10 @@ namespace Pribedex.License.AutoUpdater
 
         private bool HasTaskEnqued(ServiceTask serviceTask)
         {
-            return this.tasks.Contains(serviceTask);
+            lock (this.locker)
+            {
+                return this.tasks.Contains(serviceTask);
+            }
         }
 
         private void EnqueueTask(ServiceTask serviceTask)
