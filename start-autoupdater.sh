@@ -6,12 +6,12 @@
 # Ctrl+C, or SIGTERM to the server's mono process, stops the server; the stand-in stops with it.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build -nologo -v q 005_PribedexLicenseAutoUpdaterConsol/Pribedex.License.AutoUpdater.ConsoleServer.csproj
+dotnet build -nologo -v q Pribedex.License.AutoUpdater.ConsoleServer/Pribedex.License.AutoUpdater.ConsoleServer.csproj
 dotnet build -nologo -v q stubs/LicenseServer/LicenseServer.csproj
 mono stubs/LicenseServer/bin/Debug/net48/LicenseServer.exe http://127.0.0.1:8780/ &
 standin=$!
 trap 'kill $standin' EXIT
-cd 005_PribedexLicenseAutoUpdaterConsol/bin/Debug/net48
+cd Pribedex.License.AutoUpdater.ConsoleServer/bin/Debug/net48
 # The usage tracker runs lmutil in the folder C:\ (Tracker.RunStatCmd), which off Windows is the
 # relative folder C: this folder holds one.
 mkdir -p C
