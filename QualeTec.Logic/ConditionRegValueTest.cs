@@ -42,7 +42,7 @@ namespace QualeTec.Logic
 		public string IsSatisfied()
 		{
 			// The 64-bit view is checked first; the 32-bit view is read only if that fails.
-			if(this.IsStatisfied64() || this.IsSatisfied32())
+			if(this.IsSatisfied64() || this.IsSatisfied32())
 			{
 				return string.Empty;
 			}
@@ -120,7 +120,7 @@ namespace QualeTec.Logic
 			return false;
 		}
 
-		private bool IsStatisfied64()
+		private bool IsSatisfied64()
 		{
 			return this.SubIsSatisfied(WindowsRegistry.GetRegKey64(this.hive, this.path, this.name));
 		}
