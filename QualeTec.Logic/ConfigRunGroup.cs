@@ -9,9 +9,9 @@ namespace QualeTec.Logic
 	{
 		private readonly List<Run> runs = new List<Run>();
 
-		public ConfigRunGroup(App name)
+		public ConfigRunGroup(App application)
 		{
-			this.Application = name;
+			this.Application = application;
 		}
 
 		public bool IsEmpty
