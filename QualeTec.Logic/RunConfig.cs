@@ -17,9 +17,9 @@ namespace QualeTec.Logic
 			Triggers = new List<Trigger>();
 
 			// Throws if the root has no triggers element.
-			var trings =
+			var triggers =
 				 root.FirstElement("triggers").Elements().Select(Trigger.Create).Where(trig => trig != null);
-			foreach (var trig in trings)
+			foreach (var trig in triggers)
 			{
 				Triggers.Add(trig);
 			}
