@@ -108,15 +108,15 @@ namespace QualeTec.Logic
 		/// </summary>
 		private string IsSatisfiedOr()
 		{
-			var res2 = new List<string>();
+			var reasons = new List<string>();
 			foreach (var c in conditions)
 			{
 				string s = c.IsSatisfied();
 				if (string.IsNullOrEmpty(s))
 					return string.Empty;
-				res2.Add(s);
+				reasons.Add(s);
 			}
-			return res2.Count == 0 ? string.Empty : StringListCombiner.EnglishOr.Combine(res2);
+			return reasons.Count == 0 ? string.Empty : StringListCombiner.EnglishOr.Combine(reasons);
 		}
 	}
 }
