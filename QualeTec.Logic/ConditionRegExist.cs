@@ -25,8 +25,8 @@ namespace QualeTec.Logic
 		/// </summary>
 		public string IsSatisfied()
 		{
-			var step = WindowsRegistry.GetRegistry(hive, path, null);
-			return step == null ? message : string.Empty;
+			var value = WindowsRegistry.GetRegistry(hive, path, null);
+			return value == null ? message : string.Empty;
 		}
 	}
 }
