@@ -272,22 +272,22 @@ namespace QualeTec.Logic
                 return InstallCustom(wait, path, logFile, runas, custom, customFolder);
             }
 
-            string extention = Path.GetExtension(path).ToLowerInvariant();
-            if (extention == ".exe")
+            string extension = Path.GetExtension(path).ToLowerInvariant();
+            if (extension == ".exe")
             {
                 return InstallNsis(customFolder, path, wait, runas);
             }
 
-            if (extention == ".msi")
+            if (extension == ".msi")
             {
                 return InstallMsi(customFolder, path, logFile , wait, isUpgrade, runas);
             }
 
-            if (extention == ".msp")
+            if (extension == ".msp")
             {
                 return InstallMsiPatch(path, wait, runas);
             }
-            throw new Exception("Unknown installation " + extention);
+            throw new Exception("Unknown installation " + extension);
         }
 
         private static bool IsValid(CustomInstaller custom)
