@@ -145,8 +145,6 @@ namespace QualeTec.Logic
                         foreach (var instc in version.GetInstallCommandsForTypeAndPlatform(settings.Platform, installType))
                         {
                             PathBuilder targetDownloadPath = version.SuggestDownloadOnlyFileName(settings, true);
-                            // skip outer dirname
-                            var dest = targetDownloadPath.Directory;
                             DownloadInstallFile(settings, version, progress, family, instc, targetDownloadPath);
                         }
                     }
