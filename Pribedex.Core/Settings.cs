@@ -326,8 +326,7 @@ namespace Pribedex.Core
             // The copy starts from constructor defaults and then takes each value from this
             // instance through GetValuesFrom. A setting missing there keeps its default in the
             // copy.
-            var result = new Settings().GetValuesFrom(this);
-            return result;
+            return new Settings().GetValuesFrom(this);
         }
 
         /// <summary>
