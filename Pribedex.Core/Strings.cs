@@ -29,7 +29,7 @@ namespace Pribedex.Core
         /// <returns>
         /// The expanded text.
         /// </returns>
-        public static string ExpandEnviroment(string text, Func<string, string> lookup)
+        public static string ExpandEnvironment(string text, Func<string, string> lookup)
         {
             return text == null ? null : Regex.Replace(text, @"\$\{([^}]+)\}", m => lookup(m.Groups[1].Value));
         }

@@ -158,8 +158,8 @@ namespace QualeTec.Logic
             // folder was given.
             string cmd = custom.GetCommand(hasCustom);
             string cmdargs = custom.GetCommandArgs(hasCustom);
-            cmd = Strings.ExpandEnviroment(cmd, getEnv);
-            cmdargs = Strings.ExpandEnviroment(cmdargs, getEnv);
+            cmd = Strings.ExpandEnvironment(cmd, getEnv);
+            cmdargs = Strings.ExpandEnvironment(cmdargs, getEnv);
 
             int r = Execute.ExecWaitOrNot(wait, cmd, cmdargs, runas);
             ActionList actionList = null;
