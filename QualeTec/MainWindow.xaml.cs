@@ -111,7 +111,7 @@ namespace QualeTec
                         ShowMinorErrorMessage,
                         onConfig,
                         OnRefreshComplete,
-                        liceseUpdateOk,
+                        licenseUpdateOk,
                         licenseUpdateError,
                         LicenseWasRefreshed,
                         App.DisplayException, "7");
@@ -971,7 +971,7 @@ namespace QualeTec
             
         }
 
-        private void liceseUpdateOk(bool fromGui)
+        private void licenseUpdateOk(bool fromGui)
         {
             ShowTrayinfo("License updated", "License successfully updated");
         }
