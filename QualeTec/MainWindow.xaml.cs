@@ -37,7 +37,7 @@ namespace QualeTec
         private readonly TabItem settings;
         private enum CheckUpdate { Yes, No }
         private bool UserSaidQuit;
-        private BackgroundUpdate bu;
+        private BackgroundUpdate backgroundUpdate;
         private bool hidden;
         /// <summary>
         /// Get the MainWindow instance.
@@ -127,7 +127,7 @@ namespace QualeTec
                     MessageBox.Show(ex.ToString());
                 }
                 // This runs even if the backend setup above failed and was reported.
-                bu = new BackgroundUpdate(this);
+                backgroundUpdate = new BackgroundUpdate(this);
             }
             catch (Exception e)
             {
@@ -791,7 +791,7 @@ namespace QualeTec
                 {
                     this.RefreshApps();
                 }
-                bu.StartUpdateIfRequested(); //it might have been disabled
+                backgroundUpdate.StartUpdateIfRequested(); //it might have been disabled
             }
             catch (Exception ex)
             {
