@@ -915,8 +915,8 @@ namespace QualeTec
 
         private void DocDataTemplateOpenDoc_Execute(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
         {
-            var url = (Doc)e.Parameter;
-            Web.OpenUrl(url.Url);
+            var doc = (Doc)e.Parameter;
+            Web.OpenUrl(doc.Url);
         }
 
         private void InstallDataTemplateInstall_CanExecute(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
