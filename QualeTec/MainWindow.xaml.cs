@@ -598,7 +598,7 @@ namespace QualeTec
                     }
                     else
                     {
-                        var newBackendTab = AddBackend(name,counter);
+                        var newBackendTab = AddFamilyTab(name,counter);
                         apptabs.Add(name, newBackendTab);
                     }
                     // The counter advances for existing tabs as well as new ones. A new tab
@@ -1192,7 +1192,7 @@ namespace QualeTec
             lv.Items.SortDescriptions.Add(new SortDescription("DisplayName", ListSortDirection.Ascending));
         }
 
-        private TabItem AddBackend(string display,int index)
+        private TabItem AddFamilyTab(string display,int index)
         {
             var name = display;
             var uninstalled = new UninstalledPrograms();
