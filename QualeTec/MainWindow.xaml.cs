@@ -73,8 +73,7 @@ namespace QualeTec
         {
             // A null or empty message shows just the title. Otherwise the message goes on a second
             // line below the title.
-            string msg = string.IsNullOrEmpty(message) ? this.Title : $"{this.Title}\n{message}";
-            trayIcon.ToolTipText = msg;
+            trayIcon.ToolTipText = string.IsNullOrEmpty(message) ? this.Title : $"{this.Title}\n{message}";
         }
 
         /// <summary>
@@ -593,13 +592,11 @@ namespace QualeTec
                         continue;
                     if (apptabs.ContainsKey(name))
                     {
-                        var existingBackendTab = apptabs[name];
-                        tabs.Remove(existingBackendTab);
+                        tabs.Remove(apptabs[name]);
                     }
                     else
                     {
-                        var newBackendTab = AddFamilyTab(name,counter);
-                        apptabs.Add(name, newBackendTab);
+                        apptabs.Add(name, AddFamilyTab(name,counter));
                     }
                     // The counter advances for existing tabs as well as new ones. A new tab
                     // therefore lands at its family's position among the visible families.
@@ -688,8 +685,7 @@ namespace QualeTec
                 var app = apps[i];
                 try
                 {
-                    var act = backend.Worker.AddAction(new AppAndVersion(app, null), backend.Settings, app.CurrentAction, CreateInstallType);
-                    if (!act)
+                    if (!backend.Worker.AddAction(new AppAndVersion(app, null), backend.Settings, app.CurrentAction, CreateInstallType))
                     {
                         backend.Worker.ClearPending();
                         return;
@@ -1194,10 +1190,9 @@ namespace QualeTec
 
         private TabItem AddFamilyTab(string display,int index)
         {
-            var name = display;
             var uninstalled = new UninstalledPrograms();
             uninstalled.Backend = this.backend;
-            uninstalled.FamilyName = name;
+            uninstalled.FamilyName = display;
             var t = CreateTab(display, uninstalled);
             // The insert position comes from OnRefreshComplete's counter, which starts at 1.
             this.Tabs.Insert(index, t);
