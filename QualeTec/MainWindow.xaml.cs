@@ -1037,7 +1037,7 @@ namespace QualeTec
                 do
                 {
                     var todoText = "update";
-                    // In Copy mode, Yes opens the folder holding the update instead of running it.
+                    // In DownloadOnly mode, Yes opens the folder holding the update instead of running it.
                     if (Backend.Settings.Update == UpdateType.DownloadOnly)
                         todoText = "go to the folder";
                     // The WindowWrapper makes this window the owner of the Windows Forms message
@@ -1078,7 +1078,7 @@ namespace QualeTec
                 //there every update wants to restart but alternativ custom installs might want to skip this
                 if (!startagain)
                     args += "/START=no";
-                // Only Run mode executes the file, with elevation. Every other mode opens the
+                // Only DownloadAndInstall mode executes the file, with elevation. Every other mode opens the
                 // folder instead.
                 if (Backend.Settings.Update == UpdateType.DownloadAndInstall)
                 {
