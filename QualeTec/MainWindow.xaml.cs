@@ -203,7 +203,7 @@ namespace QualeTec
             }
         }
 
-        private void ShowTrayinfo(string title, string message)
+        private void ShowTrayInfo(string title, string message)
         {
             if (trayIcon != null)
             {
@@ -626,7 +626,7 @@ namespace QualeTec
             // is re-armed there and starts out true, so the first refresh also announces updates.
             if(hasUpdates && displayUpdateMessage)
             {
-                ShowTrayinfo("Updates available!", appsWithUpdates);
+                ShowTrayInfo("Updates available!", appsWithUpdates);
                 displayUpdateMessage = false;
             }
         }
@@ -969,7 +969,7 @@ namespace QualeTec
 
         private void licenseUpdateOk(bool fromGui)
         {
-            ShowTrayinfo("License updated", "License successfully updated");
+            ShowTrayInfo("License updated", "License successfully updated");
         }
 
         private void licenseUpdateError(Exception obj)
