@@ -22,7 +22,7 @@ namespace Pribedex.License.AutoUpdater
         // updates done within 45+30 s will always have the last
         // mark of the previouse one touching
         private readonly TimeSpan INTERVAL_LEEWAY = TimeSpan.FromSeconds(30d);
-        private static readonly ILog AutoUpdaterServiceLog = log4net.LogManager.GetLogger("usagetracker");
+        private static readonly ILog UsageTrackerServiceLog = log4net.LogManager.GetLogger("usagetracker");
         private readonly EventWaitHandle waitHandle = new AutoResetEvent(false);
         private readonly object locker = new object();
         private readonly Queue<ServiceTask> tasks = new Queue<ServiceTask>();
@@ -54,14 +54,14 @@ namespace Pribedex.License.AutoUpdater
         /// </summary>
         private void currentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            AutoUpdaterServiceLog.ErrorFormat("Unhandled exception: {0}", e.ExceptionObject);
+            UsageTrackerServiceLog.ErrorFormat("Unhandled exception: {0}", e.ExceptionObject);
         }
 
         public void Start()
         {
             try
             {
-                AutoUpdaterServiceLog.Info("auto updater service starting");
+                UsageTrackerServiceLog.Info("auto updater service starting");
 
                 this.serviceShuttingDown = false;
 
@@ -72,12 +72,12 @@ namespace Pribedex.License.AutoUpdater
                 // To note, this event is trigged outside of the program context, so the program still
                 // will run after this event has been triggered. Also, this will only handle
                 // exceptions in the current AppDomain, or thread.
-                AutoUpdaterServiceLog.Debug("Adding a unhandled exception event");
+                UsageTrackerServiceLog.Debug("Adding a unhandled exception event");
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(currentDomain_UnhandledException);
                 
                 if (File.Exists(this.configurationFilePath) == false)
                 {
-                    AutoUpdaterServiceLog.Info("configuration file missing");
+                    UsageTrackerServiceLog.Info("configuration file missing");
                     MakeSureConfigurationIsNotNull();
                 }
 
@@ -96,13 +96,13 @@ namespace Pribedex.License.AutoUpdater
             }
             catch (Exception e)
             {
-                AutoUpdaterServiceLog.ErrorFormat("Failed to start service: {0}", e);
+                UsageTrackerServiceLog.ErrorFormat("Failed to start service: {0}", e);
             }
         }
 
         public void Stop()
         {
-            AutoUpdaterServiceLog.Debug("updater service shutting down");
+            UsageTrackerServiceLog.Debug("updater service shutting down");
 
             this.serviceShuttingDown = true;
             this.EnqueueTask(null);
@@ -138,11 +138,11 @@ namespace Pribedex.License.AutoUpdater
 
             if (this.HasTaskEnqued(loadLater))
             {
-                AutoUpdaterServiceLog.Debug("configuration file change failed grace detection");
+                UsageTrackerServiceLog.Debug("configuration file change failed grace detection");
                 return;
             }
 
-            AutoUpdaterServiceLog.Debug("configuration file change detected");
+            UsageTrackerServiceLog.Debug("configuration file change detected");
 
             this.EnqueueTask(gracePeriod);
             this.EnqueueTask(loadLater);
@@ -169,7 +169,7 @@ namespace Pribedex.License.AutoUpdater
             
             //STEP 1: Run LMUTIL
             if (force) {
-                AutoUpdaterServiceLog.Info("running force check");
+                UsageTrackerServiceLog.Info("running force check");
                 tracker.ForceRunCheck();
             }
             else {
@@ -178,7 +178,7 @@ namespace Pribedex.License.AutoUpdater
 
             //STEP 2: Store the latest tracking information
             if (gotResult) {
-                AutoUpdaterServiceLog.Debug("got tracking information");
+                UsageTrackerServiceLog.Debug("got tracking information");
                 
                 TrackedFeatures lastcheckUsages = tracker.LatestTrackInformation;
                 UsageOverTime usageOverTime = null;
@@ -188,7 +188,7 @@ namespace Pribedex.License.AutoUpdater
                     usageOverTime = SyncedFile.LoadUsageOverTime();
                 }
                 catch (Exception exc) {
-                    AutoUpdaterServiceLog.Error("Failed to load tracking information!", exc);
+                    UsageTrackerServiceLog.Error("Failed to load tracking information!", exc);
                     usageOverTime = new UsageOverTime();
                 }
 
@@ -229,13 +229,13 @@ namespace Pribedex.License.AutoUpdater
 
         private void LoadConfigurationFile()
         {
-            AutoUpdaterServiceLog.InfoFormat("Loading configuration \"{0}\"", this.configurationFilePath);
+            UsageTrackerServiceLog.InfoFormat("Loading configuration \"{0}\"", this.configurationFilePath);
 
             string error;
             LicenseSettings newConfig = LicenseSettings.LoadXml(this.configurationFilePath, out error);
             if (error != null)
             {
-                AutoUpdaterServiceLog.Error(error);
+                UsageTrackerServiceLog.Error(error);
             }
             if (newConfig != null)
             {
