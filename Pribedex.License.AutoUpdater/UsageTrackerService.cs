@@ -216,14 +216,14 @@ namespace Pribedex.License.AutoUpdater
 
             while (!this.serviceShuttingDown)
             {
-                this.EnqueueTask(this.CreateUpdateLicensesTask(first));
+                this.EnqueueTask(this.CreateTrackSomeTask(first));
                 first = false;
 
                 Thread.Sleep(1000);
             }
         }
 
-        ServiceTask CreateUpdateLicensesTask(bool first) {
+        ServiceTask CreateTrackSomeTask(bool first) {
             return new ServiceTask("track_some", delegate { TrackSome(first); });
         }
 
