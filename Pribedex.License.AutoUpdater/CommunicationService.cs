@@ -97,7 +97,7 @@ namespace Pribedex.License.AutoUpdater
 								}
 								else if (request != null && request.UpdateSettingsRequest != null)
 								{
-									response = HandleUpdateRequest(request);
+									response = HandleUpdateSettingsRequest(request);
 								}
 								else if (request != null && request.LicenseSeatRequest != null)
 								{
@@ -331,7 +331,7 @@ namespace Pribedex.License.AutoUpdater
 			return response;
 		}
 
-		private Response HandleUpdateRequest(Request request)
+		private Response HandleUpdateSettingsRequest(Request request)
 		{
 			UpdateSettingsResponse updateSettingsResponse = UpdateSettingsNow(request.UpdateSettingsRequest.NewSettings);
 			Response response = new Response
