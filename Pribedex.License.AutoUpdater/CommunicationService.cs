@@ -312,10 +312,10 @@ namespace Pribedex.License.AutoUpdater
 
 		private Response HandleUpdateLicenseRequest(Request request) {
 
-			var licenseSeatResponse = UpdateLicenseNow();
+			var updateLicenseResponse = UpdateLicenseNow();
 			var response = new Response
 			{
-				UpdateLicenseResponse = licenseSeatResponse
+				UpdateLicenseResponse = updateLicenseResponse
 			};
 			return response;
 		}
