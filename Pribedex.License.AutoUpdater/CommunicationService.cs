@@ -292,53 +292,46 @@ namespace Pribedex.License.AutoUpdater
 		{
 			// execute request, fill response
 			CertificationRequest certificationRequest = request.CertificationRequest;
-			Response response = new Response
+			return new Response
 			{
 				CertificationResponse = CertifyComputer(certificationRequest)
 			};
-
-			return response;
 		}
 
 		private Response HandleLicenseSeatRequest(Request request)
 		{
 			LicenseSeatResponse licenseSeatResponse = GetLicenseSeat(request.LicenseSeatRequest);
-			Response response = new Response
+			return new Response
 			{
 				LicenseSeatResponse = licenseSeatResponse
 			};
-			return response;
 		}
 
 		private Response HandleUpdateLicenseRequest(Request request) {
 
 			var updateLicenseResponse = UpdateLicenseNow();
-			var response = new Response
+			return new Response
 			{
 				UpdateLicenseResponse = updateLicenseResponse
 			};
-			return response;
 		}
 
 		private Response HandleRereadLicenseRequest(Request request)
 		{
 			var rereadLicenseResponse = RereadLicenseNow();
-			var response = new Response
+			return new Response
 			{
 				RereadLicenseResponse = rereadLicenseResponse
 			};
-
-			return response;
 		}
 
 		private Response HandleUpdateSettingsRequest(Request request)
 		{
 			UpdateSettingsResponse updateSettingsResponse = UpdateSettingsNow(request.UpdateSettingsRequest.NewSettings);
-			Response response = new Response
+			return new Response
 			{
 				UpdateSettingsResponse = updateSettingsResponse
 			};
-			return response;
 		}
 
 		private void OnRegistration()
