@@ -25,29 +25,29 @@ namespace QualeTec.Views
 
 		public Dictionary<string, ObservableCollection<string>> ApplicationFilter { get; private set; }
         
-        private string cm = string.Empty;
-		private string cmu = string.Empty;
+        private string criticalMessage = string.Empty;
+		private string criticalMessageUrl = string.Empty;
 		
 		public string CriticalMessage
 		{
-			get { return cm; }
+			get { return criticalMessage; }
 			set
 			{
-				if (cm == value) return;
+				if (criticalMessage == value) return;
 
-				cm = value;
+				criticalMessage = value;
 				OnPropertyChanged("CriticalMessage");
 			}
 		}
 
 		public string CriticalMessageUrl
 		{
-			get { return cmu; }
+			get { return criticalMessageUrl; }
 			set
 			{
-				if (cmu == value) return;
+				if (criticalMessageUrl == value) return;
 
-				cmu = value;
+				criticalMessageUrl = value;
 				OnPropertyChanged("CriticalMessageUrl");
 			}
 		}
