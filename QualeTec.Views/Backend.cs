@@ -93,9 +93,9 @@ namespace QualeTec.Views
 
 		public Settings Settings { get; set; }
 
-		public string SoftwareLicenseEnds => SC(licenseUpdateHandler.UpdateLog.LicenseExpirationDate, (time) => time.ToLongDateString());
+		public string SoftwareLicenseEnds => FormatDate(licenseUpdateHandler.UpdateLog.LicenseExpirationDate, (time) => time.ToLongDateString());
 
-		public string SoftwareLicenseSheduledUpdateDate => SC(
+		public string SoftwareLicenseSheduledUpdateDate => FormatDate(
 			licenseUpdateHandler.UpdateLog.ScheduledUpdateDate, (time) => time.ToLongDateString());
 
 		public bool SoftwareLicenseIsLocal => licenseUpdateHandler.UpdateLog.IsLocal;
@@ -116,7 +116,7 @@ namespace QualeTec.Views
 			}
 		}
 
-		public string SoftwareLicenseLastUpdate => SC(licenseUpdateHandler.UpdateLog.LastUpdatedDate,
+		public string SoftwareLicenseLastUpdate => FormatDate(licenseUpdateHandler.UpdateLog.LastUpdatedDate,
 			(time) => time.ToLongDateString() + " " + time.ToLongTimeString());
 
 		public bool IsNotEducational => !Logic.Educational.IsEducational();
@@ -851,9 +851,9 @@ namespace QualeTec.Views
 		/// <summary>
 		/// A null date is shown as "&lt;not updated&gt;".
 		/// </summary>
-		private static string SC(DateTime? dt, Func<DateTime, string> c)
+		private static string FormatDate(DateTime? dt, Func<DateTime, string> format)
 		{
-			if (dt.HasValue) return c.Invoke(dt.Value);
+			if (dt.HasValue) return format.Invoke(dt.Value);
 
 			return "<not updated>";
 		}
