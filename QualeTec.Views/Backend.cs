@@ -297,14 +297,14 @@ namespace QualeTec.Views
 			}
 		}
 
-		public ObservableCollection<string> GetApplicationFilterListByFamilyName(string filterName)
+		public ObservableCollection<string> GetApplicationFilterListByFamilyName(string familyName)
 		{
-			return DisplayAppGroup.GetOrCreateCollection(ApplicationFilter, filterName);
+			return DisplayAppGroup.GetOrCreateCollection(ApplicationFilter, familyName);
 		}
 
-		public ObservableCollection<DisplayAppGroup> GetApplicationListByFamilyName(string cg)
+		public ObservableCollection<DisplayAppGroup> GetApplicationListByFamilyName(string familyName)
 		{
-			return DisplayAppGroup.GetOrCreateCollection(AllApplications, cg);
+			return DisplayAppGroup.GetOrCreateCollection(AllApplications, familyName);
 		}
 
 		public string GetFamilyDefaultGroup(string name, string def)
