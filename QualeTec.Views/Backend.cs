@@ -291,9 +291,7 @@ namespace QualeTec.Views
 		{
 			foreach (var a in backend.VisibleApplications)
 			{
-				var ret = GenerateApp(a);
-
-				yield return ret;
+				yield return GenerateApp(a);
 			}
 		}
 
@@ -541,12 +539,11 @@ namespace QualeTec.Views
 				bwReActivateApps.DoWork += (object sender, DoWorkEventArgs args) =>
 				{
 					var self = (Backend)args.Argument;
-					var ra = new RefreshResult()
+					args.Result = new RefreshResult()
 					{
 						NewApps = self.GetAllApplications().Where(app => app.IsPublished()).ToList(),
 						InstalledApps = self.GetApplicationsNotLicenseSystem(true).Where(app => app.IsPublished()).ToList()
 					};
-					args.Result = ra;
 				};
 				// The completion handler runs in the synchronization context captured when
 				// RunWorkerAsync was called. It updates the bound collections and filters in
