@@ -229,33 +229,33 @@ namespace QualeTec.Views
         /// </summary>
         private void ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            var e2 = e.UserState as Exception;
-            if (e2 != null)
+            var exception = e.UserState as Exception;
+            if (exception != null)
             {
                 pendingActions.Clear(); //no need to keep on installing its broken
                                //not our fault. show it. and continue.
-                if (e2.GetException<Pribedex.Core.UserCancelException>() == null)
+                if (exception.GetException<Pribedex.Core.UserCancelException>() == null)
                 {
-                    ExceptionDisplay.DisplayException(e2, "Error while installing!");
+                    ExceptionDisplay.DisplayException(exception, "Error while installing!");
                 }
             }
 
-            var e3 = e.UserState as Work;
-            if (e3 != null)
+            var work = e.UserState as Work;
+            if (work != null)
             {
-                CurrentStatus = e3;
+                CurrentStatus = work;
             }
 
-            var e4 = e.UserState as App;
-            if (e4 != null)
+            var app = e.UserState as App;
+            if (app != null)
             {
-                ProgressChangedOnApp(e4);
+                ProgressChangedOnApp(app);
             }
 
-            var e5 = e.UserState as AppAndVersion;
-            if (e5 != null)
+            var appAndVersion = e.UserState as AppAndVersion;
+            if (appAndVersion != null)
             {
-                ProgressChangedOnApp(e5.Application);
+                ProgressChangedOnApp(appAndVersion.Application);
             }
         }
 
