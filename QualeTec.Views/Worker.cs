@@ -134,9 +134,8 @@ namespace QualeTec.Views
                         continue;
                     }
 
-                    var temp = new AppAndVersion(dep, null);
                     //not installed, lets queue an install on it.
-                    if (!AddAction(temp, s, depAct, typeGen))
+                    if (!AddAction(new AppAndVersion(dep, null), s, depAct, typeGen))
                     {
                         return false;
                     }
