@@ -69,7 +69,7 @@ namespace QualeTec.Views
         /// <summary>
         /// Gets returns current applications in the quee
         /// </summary>
-        private IEnumerable<App> Quee
+        private IEnumerable<App> Queue
         {
             get
             {
@@ -109,7 +109,7 @@ namespace QualeTec.Views
 
             // Checks running as well as pending work, by InternalCodeKey. An app in a running
             // batch can't be queued again until its completion report removes it.
-            if (IsQueed(a.Application))
+            if (IsQueued(a.Application))
             {
                 return true;
             }
@@ -151,9 +151,9 @@ namespace QualeTec.Views
             pendingActions.Clear();
         }
 
-        public bool IsQueed(App app)
+        public bool IsQueued(App app)
         {
-            foreach (var a in Quee)
+            foreach (var a in Queue)
             {
                 if (a.InternalCodeKey == app.InternalCodeKey)
                 {

@@ -486,7 +486,7 @@ namespace QualeTec
 
             // The command is disabled while this app already sits in the worker queue, so the same
             // app is not queued twice.
-            var notQueued=!backend.Worker.IsQueed(app);
+            var notQueued=!backend.Worker.IsQueued(app);
             var can = CanBeWorkedOn(app);
 
             e.CanExecute = notQueued && can;            
@@ -659,7 +659,7 @@ namespace QualeTec
             var can = false;
             foreach (var app in apps)
             {
-                if (backend.Worker.IsQueed(app))
+                if (backend.Worker.IsQueued(app))
                     continue;
                 // An unqueued app that is neither installed nor installable disables the group
                 // command, even if later apps could be worked on.

@@ -89,7 +89,7 @@ namespace Pribedex.Tests
             var worker = new Worker(null);
 
             Assert.False(worker.AddAction(new AppAndVersion(app, null), null, InstallerAction.Install, (a, action) => null));
-            Assert.False(worker.IsQueed(app));
+            Assert.False(worker.IsQueued(app));
         }
     }
 }
