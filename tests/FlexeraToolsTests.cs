@@ -122,7 +122,7 @@ namespace Pribedex.Tests
             Assert.Equal(new[] { "designer 2 bob,alice", "viewer 1 bob" },
                 status.Usage.Features.Select(f => f.Name + " " + f.NumberOfUsers + " " + string.Join(",", f.Users.Select(u => u.Name))));
             Assert.Equal(new[] { 3, 14, 9, 5 }, new[] { status.Usage.Features[0].Users[0].StartMonth, status.Usage.Features[0].Users[0].StartDay, status.Usage.Features[0].Users[0].StartHour, status.Usage.Features[0].Users[0].StartMinute });
-            var today = SyncedFile.LoadUsageOverTime().GetFeatatureList(tracker.LatestTrackInformation.Time, false);
+            var today = SyncedFile.LoadUsageOverTime().GetFeatureList(tracker.LatestTrackInformation.Time, false);
             Assert.Equal(new[] { "designer 2 bob,alice", "viewer 1 bob" },
                 today.Features.Select(f => f.Name + " " + f.MaxNumberOfUsers + " " + string.Join(",", f.Spans.Single().Users.Select(u => u.Name))));
         }
@@ -199,12 +199,12 @@ namespace Pribedex.Tests
             usage.Add(Sample(T.AddMinutes(1), "bob", "alice"), TimeSpan.FromMinutes(2));
             usage.Add(Sample(T.AddMinutes(2), "alice", "eve"), TimeSpan.FromMinutes(2));
 
-            var designer = usage.GetFeatatureList(T, false).FindFeature("Designer");
+            var designer = usage.GetFeatureList(T, false).FindFeature("Designer");
             Assert.Equal(2, designer.MaxNumberOfUsers);
             var span = Assert.Single(designer.Spans);
             Assert.Equal("10:01:00-10:02:00 bob,alice,eve", $"{span.Start}-{span.End} {string.Join(",", span.Users.Select(u => u.Name))}");
             Assert.Equal(0, designer.OpenIndex);
-            Assert.Null(usage.GetFeatatureList(T.AddDays(1), false));
+            Assert.Null(usage.GetFeatureList(T.AddDays(1), false));
 
             // Reduced data keeps the peak, and the next sample at it opens a new span.
             usage.ReduceData();
@@ -219,7 +219,7 @@ namespace Pribedex.Tests
             usage.Add(Sample(T, "bob"), TimeSpan.FromMinutes(2));
 
             usage.Add(new TrackedFeatures { Time = T.AddMinutes(1), Output = new Cmd.Output { Error = new Exception("lmutil not found") } }, TimeSpan.FromMinutes(2));
-            var designer = usage.GetFeatatureList(T, false).FindFeature("designer");
+            var designer = usage.GetFeatureList(T, false).FindFeature("designer");
             Assert.Equal(-1, designer.OpenIndex);
 
             usage.Add(Sample(T.AddMinutes(2), "bob"), TimeSpan.FromMinutes(2));
@@ -246,7 +246,7 @@ namespace Pribedex.Tests
             var usage = new UsageOverTime();
             usage.Add(Sample(T, "bob"), TimeSpan.FromMinutes(2));
             UsageOverTimeSaved.Save(usage, path);
-            Assert.Equal(1, UsageOverTimeSaved.Load(path).GetFeatatureList(T, false).FindFeature("designer").MaxNumberOfUsers);
+            Assert.Equal(1, UsageOverTimeSaved.Load(path).GetFeatureList(T, false).FindFeature("designer").MaxNumberOfUsers);
 
             File.WriteAllText(path, File.ReadAllText(path).Replace("\"current\": 1", "\"current\": 9"));
             var loaded = UsageOverTimeSaved.Load(path);

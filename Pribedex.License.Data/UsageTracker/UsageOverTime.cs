@@ -304,7 +304,7 @@ namespace Pribedex.License.Data.UsageTracker
         /// With create false, the result for a day not yet tracked comes from features.Get;
         /// otherwise the day's list is created.
         /// </summary>
-        public FeatureList GetFeatatureList(DateTime dt, bool create)
+        public FeatureList GetFeatureList(DateTime dt, bool create)
         {
             var key = GenerateFeatureKey(dt);
             if (create == false)
@@ -339,11 +339,11 @@ namespace Pribedex.License.Data.UsageTracker
         DateTime? lastCleanup;
 
         /// <summary>
-        /// A gap longer than missingLimmit between valid samples is logged as missing data with the
+        /// A gap longer than missingLimit between valid samples is logged as missing data with the
         /// errors gathered since then. Every failure closes all open spans, so usage never bridges
         /// a failure.
         /// </summary>
-        public void Add(TrackedFeatures trackedFeatures, TimeSpan missingLimmit)
+        public void Add(TrackedFeatures trackedFeatures, TimeSpan missingLimit)
         {
             // Parse was skipped because there was no output; only an actual error is recorded.
             if (trackedFeatures.Usage == null)
@@ -375,7 +375,7 @@ namespace Pribedex.License.Data.UsageTracker
 
             // Checked before last is updated; otherwise the gap would always be zero.
             if (last.HasValue
-            && trackedFeatures.Time - last.Value > missingLimmit)
+            && trackedFeatures.Time - last.Value > missingLimit)
             {
                 this.Missing.Add(new MissingData
                 {
@@ -394,7 +394,7 @@ namespace Pribedex.License.Data.UsageTracker
 
             ClearUpOldFeaturesOrNot(trackedFeatures.Time);
 
-            var FL = GetFeatatureList(trackedFeatures.Time, true);
+            var FL = GetFeatureList(trackedFeatures.Time, true);
 
             var features = trackedFeatures.Usage.Features;
 
