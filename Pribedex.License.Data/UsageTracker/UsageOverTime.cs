@@ -394,13 +394,13 @@ namespace Pribedex.License.Data.UsageTracker
 
             ClearUpOldFeaturesOrNot(trackedFeatures.Time);
 
-            var FL = GetFeatureList(trackedFeatures.Time, true);
+            var featureList = GetFeatureList(trackedFeatures.Time, true);
 
             var features = trackedFeatures.Usage.Features;
 
             foreach (var f in features)
             {
-                FL.FindFeature(f.Name).Add(f, trackedFeatures.Time);
+                featureList.FindFeature(f.Name).Add(f, trackedFeatures.Time);
             }
         }
 
@@ -445,12 +445,12 @@ namespace Pribedex.License.Data.UsageTracker
             // Collects the keys of the last 196 days, today included, and removes every other day.
             var keep = new HashSet<string>();
             {
-                var dt = 0;
-                while ((time - time.AddDays(-dt)).CompareTo(DAYS_TO_KEEP_IN_LOG) < 0)
+                var days = 0;
+                while ((time - time.AddDays(-days)).CompareTo(DAYS_TO_KEEP_IN_LOG) < 0)
                 {
-                    var d = time.AddDays(-dt);
+                    var d = time.AddDays(-days);
                     keep.Add(GenerateFeatureKey(d));
-                    ++dt;
+                    ++days;
                 }
             }
 
