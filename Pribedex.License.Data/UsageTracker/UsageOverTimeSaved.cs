@@ -373,14 +373,14 @@ namespace Pribedex.License.Data.UsageTracker
             string h = CalculateHash(fileJson.Data);
             if (fileJson.Hash != h)
             {
-                var errRresult = new UsageOverTime();
+                var errorResult = new UsageOverTime();
 
                 var err = new UsageOverTime.MissingError
                 {
                     Message = "file damaged or changed",
                 };
                 var errs = new UsageOverTime.MissingError[] { err };
-                errRresult.Missing.Add(
+                errorResult.Missing.Add(
                     new UsageOverTime.MissingData
                     {
                         Start = DateTime.Now,
@@ -388,7 +388,7 @@ namespace Pribedex.License.Data.UsageTracker
                         Errors = errs,
                     });
 
-                return errRresult;
+                return errorResult;
             }
             return result;
         }
@@ -491,8 +491,7 @@ namespace Pribedex.License.Data.UsageTracker
         {
             Hasher hasher = new Hasher();
             usage.Hash(hasher);
-            var h = hasher.HashCode;
-            return h;
+            return hasher.HashCode;
         }
 
 
