@@ -18,8 +18,7 @@ namespace Pribedex.License.Data.UsageTracker
         {
             return Get(lockForUsageOverTime, () =>
             {
-                var data = UsageOverTimeSaved.Load(CommonPaths.PathToTrackFile);
-                return data;
+                return UsageOverTimeSaved.Load(CommonPaths.PathToTrackFile);
             });
         }
 
@@ -41,8 +40,7 @@ namespace Pribedex.License.Data.UsageTracker
         {
             return Get(lockForTrackerStatus, () =>
             {
-                var data = TrackerStatus.Load(CommonPaths.PathToTrackedFeatures);
-                return data;
+                return TrackerStatus.Load(CommonPaths.PathToTrackedFeatures);
             });
         }
 
@@ -68,8 +66,7 @@ namespace Pribedex.License.Data.UsageTracker
                 {
                     lock (locker)
                     {
-                        T data = function();
-                        return data;
+                        return function();
                     }
                 }
                 catch (IOException e)
