@@ -44,11 +44,11 @@ namespace Pribedex.License.Data.UsageTracker
             });
         }
 
-        public static void SaveTrackerStatus(TrackerStatus features)
+        public static void SaveTrackerStatus(TrackerStatus status)
         {
             Do(lockForTrackerStatus, () =>
             {
-                TrackerStatus.Save(features, CommonPaths.PathToTrackedFeatures);
+                TrackerStatus.Save(status, CommonPaths.PathToTrackedFeatures);
             });
         }
 

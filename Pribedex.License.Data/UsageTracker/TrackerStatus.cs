@@ -32,9 +32,9 @@ namespace Pribedex.License.Data.UsageTracker
     }
     public partial class TrackerStatus
     {
-        internal static void Save(TrackerStatus features, string file)
+        internal static void Save(TrackerStatus status, string file)
         {
-            Json.Write(file, features, Formatting.Indented);
+            Json.Write(file, status, Formatting.Indented);
         }
 
         internal static TrackerStatus Load(string file)
