@@ -109,12 +109,12 @@ namespace Pribedex.License.Data.UsageTracker
                             // The parenthesised part after "Users of X:" holds ';'-separated
                             // totals, for example "Total of 5 licenses issued;  Total of 2
                             // licenses in use".
-                            string[] teams = usage.Groups[2].Value.Split(';').Select(x=>x.Trim()).Where(x=>x.Length > 0).ToArray();
+                            string[] totals = usage.Groups[2].Value.Split(';').Select(x=>x.Trim()).Where(x=>x.Length > 0).ToArray();
 
                             int? currentUsage = null;
-                            foreach (string team in teams)
+                            foreach (string total in totals)
                             {
-                                Match current = CURRENT_USAGE.Match(team);
+                                Match current = CURRENT_USAGE.Match(total);
                                 if (current.Success)
                                 {
                                     currentUsage = int.Parse(current.Groups[1].Value);
@@ -139,7 +139,7 @@ namespace Pribedex.License.Data.UsageTracker
                             {
                                 var groups = user.Groups;
 
-                                var data1 = new CurrentUsage.User()
+                                var userData = new CurrentUsage.User()
                                 {
                                     Name = groups[1].Value,
                                     Computer = groups[2].Value,
@@ -152,7 +152,7 @@ namespace Pribedex.License.Data.UsageTracker
                                 };
 
                                 // The user is attached to the most recently seen feature.
-                                currentFeature.Users.Add(data1);
+                                currentFeature.Users.Add(userData);
                             }
                             else
                             {
