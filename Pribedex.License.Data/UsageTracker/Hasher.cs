@@ -32,8 +32,8 @@ namespace Pribedex.License.Data.UsageTracker
 
         private static string BytesToHash(byte[] bytes)
         {
-            SHA256Managed sha1 = new SHA256Managed();
-            byte[] hash = sha1.ComputeHash(bytes);
+            SHA256Managed sha256 = new SHA256Managed();
+            byte[] hash = sha256.ComputeHash(bytes);
             return string.Join("", hash.Select(x => string.Format("{0:x2}", x)));
         }
 
