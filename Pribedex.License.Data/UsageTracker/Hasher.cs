@@ -23,7 +23,7 @@ namespace Pribedex.License.Data.UsageTracker
 
         public string HashCode => BytesToHash(data.ToArray());
 
-        public static string GetStringRespresentation(string json)
+        public static string GetStringRepresentation(string json)
         {
             // The fixed prefix is hashed together with the JSON, so the result differs from a
             // plain SHA-256 of the JSON alone.
