@@ -32,7 +32,7 @@ namespace Pribedex.License.Data.UsageTracker
             var properties = tc.GetProperties();
             var fields = tc.GetFields();
 
-            bool propertyResult = AllEqual(lhs, rhs, properties, (field, x) => field.GetValue(x, null));
+            bool propertyResult = AllEqual(lhs, rhs, properties, (property, x) => property.GetValue(x, null));
             bool fieldResult = AllEqual(lhs, rhs, fields, (field, x) => field.GetValue(x));
 
             return propertyResult && fieldResult;
