@@ -72,7 +72,7 @@ namespace Pribedex.License.Data.UsageTracker
 
         public static string ToString<T>(T o) where T : class
         {
-            return ToString(typeof (T), (object) o);
+            return ToString(typeof (T), o);
         }
 
         /// <summary>
