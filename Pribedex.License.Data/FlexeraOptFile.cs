@@ -23,7 +23,7 @@ namespace Pribedex.License.Data
 
         public void Load()
         {
-            var isn = File.Exists(PathToFlexeraOptionsFile);
+            var optionsFileExists = File.Exists(PathToFlexeraOptionsFile);
 
             var hasCustomSettings = false;
 
@@ -40,7 +40,7 @@ namespace Pribedex.License.Data
                 Hours = 168;
             }
 
-            CustomSettings = isn
+            CustomSettings = optionsFileExists
                 ? (hasCustomSettings
                     ? FlexeraOptFileStatus.CustomSettingsFromPribedex
                     : FlexeraOptFileStatus.ManuallyWrittenFile)
