@@ -10,7 +10,7 @@ namespace Pribedex.License.Data.UsageTracker
         {
             try
             {
-                using (Process shit = new Process()
+                using (Process process = new Process()
                 {
                     StartInfo =
                     {
@@ -22,9 +22,9 @@ namespace Pribedex.License.Data.UsageTracker
                     }
                 })
                 {
-                    shit.Start();
-                    var result = shit.StandardOutput.ReadToEnd();
-                    shit.WaitForExit();
+                    process.Start();
+                    var result = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
                     return result;
                 }
             }
