@@ -13,7 +13,7 @@ namespace Pribedex.License.AutoUpdater
 {
     /// <summary>
     /// Keeps the licence seat up to date: the seat is the LicenseSettings in CommonPaths.SettingsXml
-    /// (none without a licence name) with its LicenseUpdateLog in CommonPaths.SettingsJsonOrXml.
+    /// (none without a licence name) with its LicenseUpdateLog in CommonPaths.UpdateLogJsonOrXml.
     /// </summary>
     public class AutoUpdaterService : IDisposable
     {
@@ -160,7 +160,7 @@ namespace Pribedex.License.AutoUpdater
                 : DateTime.Now.AddHours(config.RetryIntervalHours);
             AutoUpdaterServiceLog.InfoFormat("license update {0}, next update {1}", updated ? "done" : "failed", log.ScheduledUpdateDate);
 
-            log.SaveToXmlOrJson(CommonPaths.SettingsJsonOrXml, out error);
+            log.SaveToXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out error);
             if (error != null)
             {
                 AutoUpdaterServiceLog.Error(error);
@@ -172,8 +172,8 @@ namespace Pribedex.License.AutoUpdater
         private static LicenseUpdateLog LoadLog()
         {
             string error;
-            return File.Exists(CommonPaths.SettingsJsonOrXml)
-                ? LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.SettingsJsonOrXml, out error)
+            return File.Exists(CommonPaths.UpdateLogJsonOrXml)
+                ? LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out error)
                 : null;
         }
 

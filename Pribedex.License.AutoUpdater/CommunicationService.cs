@@ -272,7 +272,7 @@ namespace Pribedex.License.AutoUpdater
 				};
 			}
 
-			LicenseUpdateLog log = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.SettingsJsonOrXml, out updateLogReadErrorMessage);
+			LicenseUpdateLog log = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out updateLogReadErrorMessage);
 			if (updateLogReadErrorMessage != null)
 			{
 				return new LicenseSeatResponse

@@ -37,7 +37,7 @@ namespace Pribedex.License.AutoUpdater
 			settings.SaveXml(CommonPaths.SettingsXml, out error);
 			if (error == null)
 			{
-				log.SaveToXmlOrJson(CommonPaths.SettingsJsonOrXml, out error);
+				log.SaveToXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out error);
 			}
 
 			log.LastError = error;

@@ -35,7 +35,7 @@ namespace Pribedex.License.Data
         /// Despite the name, only a .json file name is produced. LicenseUpdateLog picks XML or JSON
         /// by extension.
         /// </summary>
-        public static readonly string SettingsJsonOrXml = SystemLicenseDir.SimpleFile("license-update-info.json");
+        public static readonly string UpdateLogJsonOrXml = SystemLicenseDir.SimpleFile("license-update-info.json");
 
 
         public static readonly string SettingsXml = SystemLicenseDir.SimpleFile("license-settings.xml");

@@ -52,7 +52,7 @@ namespace QualeTec.Views
             backgroundRunner = new QueueTaskRunner();
             backgroundRunner.Start();
             AddFileWatcher(CommonPaths.SettingsXml, OnChangedConfigurationFiles);
-            AddFileWatcher(CommonPaths.SettingsJsonOrXml, OnChangedConfigurationFiles);
+            AddFileWatcher(CommonPaths.UpdateLogJsonOrXml, OnChangedConfigurationFiles);
             // A licence file whose settings lost their MAC (an uninstall may have removed it) gets
             // the MAC registered back before the settings are loaded.
             RegisterLocalLicenseSettings();
@@ -194,10 +194,10 @@ namespace QualeTec.Views
         public void LoadSettings()
         {
             //update log can be loaded from settings + xml
-            if (File.Exists(CommonPaths.SettingsJsonOrXml))
+            if (File.Exists(CommonPaths.UpdateLogJsonOrXml))
             {
                 string loaderr;
-                UpdateLog = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.SettingsJsonOrXml, out loaderr);
+                UpdateLog = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out loaderr);
                 if (loaderr != null)
                 {
                     OnError(new Exception(loaderr));
@@ -398,7 +398,7 @@ namespace QualeTec.Views
             }
 
             string logerr;
-            UpdateLog = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.SettingsJsonOrXml, out logerr);
+            UpdateLog = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out logerr);
             if (logerr != null)
             {
                 this.OnError(new Exception(logerr));

@@ -29,7 +29,7 @@ namespace Pribedex.Tests
     {
         private static readonly string[] Files =
         {
-            CommonPaths.SettingsXml, CommonPaths.SettingsJsonOrXml, CommonPaths.LicensePath, CommonPaths.PathToTrackFile,
+            CommonPaths.SettingsXml, CommonPaths.UpdateLogJsonOrXml, CommonPaths.LicensePath, CommonPaths.PathToTrackFile,
             CommonPaths.PathToTrackedFeatures, CommonPaths.PribedexOpt, CommonPaths.PribedexOptJson,
             Path.Combine(Path.GetDirectoryName(CommonPaths.LicensePath), "checkouts.txt"),
         };
@@ -122,7 +122,7 @@ namespace Pribedex.Tests
 
             this.server.SaveSeat();
             string error;
-            new LicenseUpdateLog { LastError = "earlier error" }.SaveToXmlOrJson(CommonPaths.SettingsJsonOrXml, out error);
+            new LicenseUpdateLog { LastError = "earlier error" }.SaveToXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out error);
             var seat = Client.GetLicenseSeat(No, Ignore);
 
             Assert.Null(seat.Error);
@@ -140,7 +140,7 @@ namespace Pribedex.Tests
             Assert.StartsWith(Refused, answer.Error);
             string error;
             Assert.Equal("site:12-34", LicenseSettings.LoadXml(CommonPaths.SettingsXml, out error).LicenseName);
-            var log = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.SettingsJsonOrXml, out error);
+            var log = LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out error);
             Assert.Equal(answer.Error, log.LastError);
             Assert.True(log.ScheduledUpdateDate > DateTime.Now);
         }
@@ -177,7 +177,7 @@ namespace Pribedex.Tests
             Assert.StartsWith(Refused, answer.Error);
             Assert.Contains("/license", answer.Error);
             string error;
-            Assert.Equal(answer.Error, LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.SettingsJsonOrXml, out error).LastError);
+            Assert.Equal(answer.Error, LicenseUpdateLog.LoadFromXmlOrJson(CommonPaths.UpdateLogJsonOrXml, out error).LastError);
         }
 
         [Fact]
