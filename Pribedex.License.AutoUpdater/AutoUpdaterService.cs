@@ -212,7 +212,7 @@ namespace Pribedex.License.AutoUpdater
         private void OnChangedConfiguration(object sender, FileSystemEventArgs e)
         {
             ServiceTask loadLater = this.CreateLoadConfigurationTask();
-            if (this.serviceShuttingDown || this.HasTaskEnqued(loadLater))
+            if (this.serviceShuttingDown || this.HasTaskEnqueued(loadLater))
             {
                 return;
             }
@@ -248,7 +248,7 @@ namespace Pribedex.License.AutoUpdater
             var updateIfDue = new ServiceTask("update_if_due", this.UpdateIfDue);
             while (!this.serviceShuttingDown)
             {
-                if (!this.HasTaskEnqued(updateIfDue))
+                if (!this.HasTaskEnqueued(updateIfDue))
                 {
                     this.EnqueueTask(updateIfDue);
                 }
@@ -257,7 +257,7 @@ namespace Pribedex.License.AutoUpdater
             }
         }
 
-        private bool HasTaskEnqued(ServiceTask serviceTask)
+        private bool HasTaskEnqueued(ServiceTask serviceTask)
         {
             return this.tasks.ToArray().Contains(serviceTask);
         }

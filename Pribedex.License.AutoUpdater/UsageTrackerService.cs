@@ -136,7 +136,7 @@ namespace Pribedex.License.AutoUpdater
                 Thread.Sleep(1000);
             });
 
-            if (this.HasTaskEnqued(loadLater))
+            if (this.HasTaskEnqueued(loadLater))
             {
                 UsageTrackerServiceLog.Debug("configuration file change failed grace detection");
                 return;
@@ -252,7 +252,7 @@ namespace Pribedex.License.AutoUpdater
             }
         }
 
-        private bool HasTaskEnqued(ServiceTask serviceTask)
+        private bool HasTaskEnqueued(ServiceTask serviceTask)
         {
             lock (this.locker)
             {

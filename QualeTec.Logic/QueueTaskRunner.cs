@@ -70,7 +70,7 @@ namespace QualeTec.Logic
 			waitHandle.Set();
 		}
 
-		public bool HasTaskEnqued(Task serviceTask)
+		public bool HasTaskEnqueued(Task serviceTask)
 		{
 			lock (queueLock)
 			{

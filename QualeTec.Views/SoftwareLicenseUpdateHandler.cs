@@ -329,7 +329,7 @@ namespace QualeTec.Views
         {
             var afterchange = new QueueTaskRunner.Task("load_configuration", LoadSettings);
             var waitfornoiseevents = new QueueTaskRunner.Task("await_further_filenotifications", () => Thread.Sleep(1000));
-            if (backgroundRunner.HasTaskEnqued(afterchange))
+            if (backgroundRunner.HasTaskEnqueued(afterchange))
             {
                 return;
             }
