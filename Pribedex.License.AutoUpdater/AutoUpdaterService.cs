@@ -23,7 +23,7 @@ namespace Pribedex.License.AutoUpdater
         private readonly object seatLocker = new object();
         private readonly string autoUpdaterConfigPath;
         private Thread worker;
-        private Thread updateEnquer;
+        private Thread updateEnqueuer;
         private FileSystemWatcher watcher;
         private bool serviceShuttingDown;
         private LicenseSettings configuration;
@@ -57,8 +57,8 @@ namespace Pribedex.License.AutoUpdater
                 this.worker.Start();
 
                 // Checks every second whether the seat is due for an update.
-                this.updateEnquer = new Thread(this.RunUpdateEnquer);
-                this.updateEnquer.Start();
+                this.updateEnqueuer = new Thread(this.RunUpdateEnqueuer);
+                this.updateEnqueuer.Start();
 
                 this.InitializeConfigurationFileWatcher();
             }
@@ -76,7 +76,7 @@ namespace Pribedex.License.AutoUpdater
             this.watcher?.Dispose();
             this.EnqueueTask(null);
             this.worker?.Join();
-            this.updateEnquer?.Join();
+            this.updateEnqueuer?.Join();
 
             this.Dispose();
         }
@@ -243,7 +243,7 @@ namespace Pribedex.License.AutoUpdater
             this.UpdateIfDue();
         }
 
-        private void RunUpdateEnquer()
+        private void RunUpdateEnqueuer()
         {
             var updateIfDue = new ServiceTask("update_if_due", this.UpdateIfDue);
             while (!this.serviceShuttingDown)

@@ -27,7 +27,7 @@ namespace Pribedex.License.AutoUpdater
         private readonly object locker = new object();
         private readonly Queue<ServiceTask> tasks = new Queue<ServiceTask>();
         private Thread worker;
-        private Thread updateEnquer;
+        private Thread updateEnqueuer;
         private bool serviceShuttingDown;
         private LicenseSettings configuration;
         private Tracker tracker;
@@ -87,8 +87,8 @@ namespace Pribedex.License.AutoUpdater
                 this.worker.Start();
 
                 // This is just a loop that enque "track some" every second.
-                this.updateEnquer = new Thread(this.RunUpdateEnquer);
-                this.updateEnquer.Start();
+                this.updateEnqueuer = new Thread(this.RunUpdateEnqueuer);
+                this.updateEnqueuer.Start();
                 
                 // This will call the OnChangedConfiguration function when the input file has 
                 // such as it has been added, deleted or modified.
@@ -210,7 +210,7 @@ namespace Pribedex.License.AutoUpdater
             return settings.RunUsageTracker;
         }
 
-        private void RunUpdateEnquer()
+        private void RunUpdateEnqueuer()
         {
             bool first = true;
 
